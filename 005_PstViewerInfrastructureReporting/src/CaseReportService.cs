@@ -45,6 +45,37 @@ public sealed class CaseReportService : ICaseReportService
         });
     }
 
+    /// <summary>
+    /// One row per message of the report scope, every field quoted, written the same atomic way as
+    /// the PDF and HTML reports.
+    /// </summary>
+    public ExportResult GenerateCsv(string outputPath, IReadOnlyList<MessageRecord> messages)
+    {
+        return AtomicExport(outputPath, stagingPath =>
+        {
+            var sb = new StringBuilder();
+            CsvRow(sb, "Id", "Sent (UTC)", "Received (UTC)", "From", "From address", "To", "Cc", "Bcc", "Subject",
+                "Folder", "Item class", "Attachments", "Size (bytes)", "Review state", "Bookmarked", "Tags");
+            foreach (var m in messages ?? Array.Empty<MessageRecord>())
+            {
+                CsvRow(sb, m.Id.ToString(CultureInfo.InvariantCulture), CsvDate(m.SentUtc), CsvDate(m.ReceivedUtc), m.FromName,
+                    m.FromAddress, m.ToLine, m.CcLine, m.BccLine, m.Subject, m.FolderPath, m.ItemClass,
+                    m.AttachmentCount.ToString(CultureInfo.InvariantCulture), m.SizeBytes.ToString(CultureInfo.InvariantCulture),
+                    m.ReviewState.ToString(), m.IsBookmarked ? "Yes" : "No", m.Tags);
+            }
+            // A byte-order mark lets spreadsheet programs read the file as UTF-8.
+            File.WriteAllText(stagingPath, sb.ToString(), new UTF8Encoding(true));
+        });
+    }
+
+    private static string CsvDate(DateTime? value) =>
+        value?.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? string.Empty;
+
+    private static void CsvRow(StringBuilder sb, params string?[] values)
+    {
+        sb.Append(string.Join(",", values.Select(v => "\"" + (v ?? string.Empty).Replace("\"", "\"\"") + "\""))).Append("\r\n");
+    }
+
     private static Document BuildPdfDocument(CaseReportData data)
     {
         var document = new Document();

@@ -76,6 +76,7 @@ namespace PstViewer.Application
     {
         ExportResult GeneratePdf(string outputPath, CaseReportData data);
         ExportResult GenerateHtml(string outputPath, CaseReportData data);
+        ExportResult GenerateCsv(string outputPath, IReadOnlyList<MessageRecord> messages);
     }
 
     public interface IComprehensiveExportService
