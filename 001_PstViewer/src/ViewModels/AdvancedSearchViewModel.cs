@@ -31,7 +31,8 @@ public sealed class AdvancedSearchViewModel : ViewModelBase
         MainViewModel viewer,
         CaseWorkspaceService workspace,
         IDialogService dialogs,
-        Action<MessageRecord>? onNavigateToMessage = null)
+        Action<MessageRecord>? onNavigateToMessage = null,
+        Action<string>? onOpenPstDirectly = null) // Pro+'s drive-scan callback; Pro has no drive scan
     {
         _viewer = viewer ?? throw new ArgumentNullException(nameof(viewer));
         _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));

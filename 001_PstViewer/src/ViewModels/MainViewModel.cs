@@ -735,12 +735,12 @@ public sealed class MainViewModel : ViewModelBase
         }
     }
 
-    public bool ShowSplitDateFilter => SelectedSplitMode == PstSplitMode.DateRange;
+    public bool ShowSplitDateFilter => SelectedSplitMode == PstSplitMode.Date;
     public bool ShowSplitYearFilter => SelectedSplitMode == PstSplitMode.Year;
     public bool ShowSplitFolderFilter => SelectedSplitMode == PstSplitMode.Folder;
     public bool ShowSplitCategoryFilter => SelectedSplitMode == PstSplitMode.Category;
-    public bool ShowSplitTextFilter => SelectedSplitMode == PstSplitMode.WordInEmail || SelectedSplitMode == PstSplitMode.SenderName || SelectedSplitMode == PstSplitMode.Subject;
-    public string SplitFilterLabel => SelectedSplitMode == PstSplitMode.WordInEmail ? "Email contains" : SelectedSplitMode == PstSplitMode.SenderName ? "Sender contains" : "Subject contains";
+    public bool ShowSplitTextFilter => SelectedSplitMode == PstSplitMode.EmailId || SelectedSplitMode == PstSplitMode.Sender || SelectedSplitMode == PstSplitMode.Subject;
+    public string SplitFilterLabel => SelectedSplitMode == PstSplitMode.EmailId ? "Email contains" : SelectedSplitMode == PstSplitMode.Sender ? "Sender contains" : "Subject contains";
 
     private static string ShortenPathToHalf(string? path)
     {
@@ -1663,7 +1663,7 @@ public sealed class MainViewModel : ViewModelBase
 
         if (message is null)
         {
-            SelectedReviewState = ReviewState.New;
+            SelectedReviewState = ReviewState.Unreviewed;
             SelectedIsBookmarked = false;
             SelectedTags = null;
             SelectedNotes = null;
@@ -2300,7 +2300,7 @@ public sealed class MainViewModel : ViewModelBase
         DateTime? messageDate = message.ReceivedUtc ?? message.SentUtc;
         switch (request.Mode)
         {
-            case PstSplitMode.DateRange:
+            case PstSplitMode.Date:
                 return (!request.DateFrom.HasValue || (messageDate.HasValue && messageDate.Value.Date >= request.DateFrom.Value.Date))
                     && (!request.DateTo.HasValue || (messageDate.HasValue && messageDate.Value.Date <= request.DateTo.Value.Date));
             case PstSplitMode.Year:
@@ -2322,12 +2322,12 @@ public sealed class MainViewModel : ViewModelBase
                     || string.Equals(request.Category, "None", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(request.Category, "All", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(message.Category, request.Category, StringComparison.OrdinalIgnoreCase);
-            case PstSplitMode.WordInEmail:
+            case PstSplitMode.EmailId:
                 // WordInEmail checks only the address and recipient lines shown here, not the
                 // subject or body.
                 return string.IsNullOrWhiteSpace(request.FilterText)
                     || ContainsSplitText(request.FilterText, message.FromAddress, message.ToLine, message.CcLine, message.BccLine);
-            case PstSplitMode.SenderName:
+            case PstSplitMode.Sender:
                 return string.IsNullOrWhiteSpace(request.FilterText)
                     || ContainsSplitText(request.FilterText, message.FromName, message.FromAddress);
             case PstSplitMode.Subject:
@@ -2376,8 +2376,8 @@ public sealed class MainViewModel : ViewModelBase
 
     private PstSplitOutputMode ParseSplitOutputMode()
         => string.Equals(SplitOutputMode, "One PST per email", StringComparison.OrdinalIgnoreCase)
-            ? PstSplitOutputMode.OnePerMessage
-            : PstSplitOutputMode.SingleMerge;
+            ? PstSplitOutputMode.OnePstPerEmail
+            : PstSplitOutputMode.SinglePst;
 
     private async Task SplitPstAsync()
     {
@@ -2395,7 +2395,7 @@ public sealed class MainViewModel : ViewModelBase
         }
 
         // Dates are compared by day only, so a start and end on the same day are valid.
-        if (SelectedSplitMode == PstSplitMode.DateRange
+        if (SelectedSplitMode == PstSplitMode.Date
             && SplitDateFrom.HasValue
             && SplitDateTo.HasValue
             && SplitDateFrom.Value.Date > SplitDateTo.Value.Date)
