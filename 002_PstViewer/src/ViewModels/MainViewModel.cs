@@ -399,14 +399,14 @@ namespace PstViewer.ViewModels
                 }
             }
         }
-        public bool ShowSplitDateFilter => SelectedSplitMode == PstSplitMode.DateRange;
-        public bool ShowSplitYearFilter => SelectedSplitMode == PstSplitMode.YearRange;
-        public bool ShowSplitFolderFilter => SelectedSplitMode == PstSplitMode.MailboxFolder;
-        public bool ShowSplitCategoryFilter => SelectedSplitMode == PstSplitMode.ItemCategory;
-        public bool ShowSplitTextFilter => SelectedSplitMode == PstSplitMode.EmailAddress || SelectedSplitMode == PstSplitMode.Domain || SelectedSplitMode == PstSplitMode.Subject;
-        public string SplitFilterLabel => SelectedSplitMode == PstSplitMode.EmailAddress
+        public bool ShowSplitDateFilter => SelectedSplitMode == PstSplitMode.Date;
+        public bool ShowSplitYearFilter => SelectedSplitMode == PstSplitMode.Year;
+        public bool ShowSplitFolderFilter => SelectedSplitMode == PstSplitMode.Folder;
+        public bool ShowSplitCategoryFilter => SelectedSplitMode == PstSplitMode.Category;
+        public bool ShowSplitTextFilter => SelectedSplitMode == PstSplitMode.EmailId || SelectedSplitMode == PstSplitMode.Sender || SelectedSplitMode == PstSplitMode.Subject;
+        public string SplitFilterLabel => SelectedSplitMode == PstSplitMode.EmailId
             ? "Email contains"
-            : SelectedSplitMode == PstSplitMode.Domain ? "Sender contains" : "Subject contains";
+            : SelectedSplitMode == PstSplitMode.Sender ? "Sender contains" : "Subject contains";
         private static string ShortenPathToHalf(string path)
         {
             if (string.IsNullOrEmpty(path)) return string.Empty;
@@ -959,7 +959,7 @@ namespace PstViewer.ViewModels
             SelectedAttachment = null;
             if (message == null)
             {
-                SelectedReviewState = ReviewState.None;
+                SelectedReviewState = ReviewState.Unreviewed;
                 SelectedIsBookmarked = false;
                 SelectedTags = null;
                 SelectedNotes = null;
@@ -1390,15 +1390,15 @@ namespace PstViewer.ViewModels
             var date = message.ReceivedUtc ?? message.SentUtc;
             switch (request.Mode)
             {
-                case PstSplitMode.DateRange: return (!request.DateFrom.HasValue || (date.HasValue && date.Value.Date >= request.DateFrom.Value.Date)) && (!request.DateTo.HasValue || (date.HasValue && date.Value.Date <= request.DateTo.Value.Date));
-                case PstSplitMode.YearRange: return (!request.YearFrom.HasValue || (date.HasValue && date.Value.Year >= request.YearFrom.Value)) && (!request.YearTo.HasValue || (date.HasValue && date.Value.Year <= request.YearTo.Value));
+                case PstSplitMode.Date: return (!request.DateFrom.HasValue || (date.HasValue && date.Value.Date >= request.DateFrom.Value.Date)) && (!request.DateTo.HasValue || (date.HasValue && date.Value.Date <= request.DateTo.Value.Date));
+                case PstSplitMode.Year: return (!request.YearFrom.HasValue || (date.HasValue && date.Value.Year >= request.YearFrom.Value)) && (!request.YearTo.HasValue || (date.HasValue && date.Value.Year <= request.YearTo.Value));
                 // Matches the folder itself or any descendant under either separator. The trailing
                 // separator keeps "Inbox" from matching "Inbox2".
-                case PstSplitMode.MailboxFolder: if (string.IsNullOrWhiteSpace(request.FolderPath)) return true; var root = request.FolderPath.TrimEnd('\\','/'); var path = message.FolderPath ?? string.Empty; return string.Equals(path, root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
+                case PstSplitMode.Folder: if (string.IsNullOrWhiteSpace(request.FolderPath)) return true; var root = request.FolderPath.TrimEnd('\\','/'); var path = message.FolderPath ?? string.Empty; return string.Equals(path, root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
                 // "None", "All" or an empty category means no filtering by category.
-                case PstSplitMode.ItemCategory: return string.IsNullOrWhiteSpace(request.Category) || string.Equals(request.Category, "None", StringComparison.OrdinalIgnoreCase) || string.Equals(request.Category, "All", StringComparison.OrdinalIgnoreCase) || string.Equals(message.Category, request.Category, StringComparison.OrdinalIgnoreCase);
-                case PstSplitMode.EmailAddress: return string.IsNullOrWhiteSpace(request.FilterText) || ContainsSplitText(request.FilterText, message.FromAddress, message.ToLine, message.CcLine, message.BccLine);
-                case PstSplitMode.Domain: return string.IsNullOrWhiteSpace(request.FilterText) || ContainsSplitText(request.FilterText, message.FromName, message.FromAddress);
+                case PstSplitMode.Category: return string.IsNullOrWhiteSpace(request.Category) || string.Equals(request.Category, "None", StringComparison.OrdinalIgnoreCase) || string.Equals(request.Category, "All", StringComparison.OrdinalIgnoreCase) || string.Equals(message.Category, request.Category, StringComparison.OrdinalIgnoreCase);
+                case PstSplitMode.EmailId: return string.IsNullOrWhiteSpace(request.FilterText) || ContainsSplitText(request.FilterText, message.FromAddress, message.ToLine, message.CcLine, message.BccLine);
+                case PstSplitMode.Sender: return string.IsNullOrWhiteSpace(request.FilterText) || ContainsSplitText(request.FilterText, message.FromName, message.FromAddress);
                 case PstSplitMode.Subject: return string.IsNullOrWhiteSpace(request.FilterText) || ContainsSplitText(request.FilterText, message.Subject);
                 default: return true;
             }
@@ -1428,7 +1428,7 @@ namespace PstViewer.ViewModels
         }
 
         private PstSplitOutputMode ParseSplitOutputMode()
-            => string.Equals(SplitOutputMode, "One PST per email", StringComparison.OrdinalIgnoreCase) ? PstSplitOutputMode.OnePerEmail : PstSplitOutputMode.SingleMerge;
+            => string.Equals(SplitOutputMode, "One PST per email", StringComparison.OrdinalIgnoreCase) ? PstSplitOutputMode.OnePstPerEmail : PstSplitOutputMode.SinglePst;
 
         private async Task SplitPstAsync()
         {
@@ -1437,13 +1437,13 @@ namespace PstViewer.ViewModels
             if (CurrentCase == null) { _dialogs.ShowError("Please open a mailbox case before splitting.", "Split PST"); return; }
             var source = SelectedSplitSource;
             if (source == null || !File.Exists(source.WorkingPath)) { _dialogs.ShowError("Choose an available indexed PST source.", "Split PST"); return; }
-            if (SelectedSplitMode == PstSplitMode.DateRange && SplitDateFrom.HasValue && SplitDateTo.HasValue && SplitDateFrom.Value.Date > SplitDateTo.Value.Date)
+            if (SelectedSplitMode == PstSplitMode.Date && SplitDateFrom.HasValue && SplitDateTo.HasValue && SplitDateFrom.Value.Date > SplitDateTo.Value.Date)
             { _dialogs.ShowError("The split start date must be on or before the end date.", "Split PST"); return; }
             var yearFrom = ParseYear(SplitYearFrom);
             var yearTo = ParseYear(SplitYearTo);
-            if (SelectedSplitMode == PstSplitMode.YearRange && (!string.IsNullOrWhiteSpace(SplitYearFrom) && !yearFrom.HasValue || !string.IsNullOrWhiteSpace(SplitYearTo) && !yearTo.HasValue))
+            if (SelectedSplitMode == PstSplitMode.Year && (!string.IsNullOrWhiteSpace(SplitYearFrom) && !yearFrom.HasValue || !string.IsNullOrWhiteSpace(SplitYearTo) && !yearTo.HasValue))
             { _dialogs.ShowError("Enter a valid four-digit year, or leave the year box empty.", "Split PST"); return; }
-            if (SelectedSplitMode == PstSplitMode.YearRange && yearFrom.HasValue && yearTo.HasValue && yearFrom.Value > yearTo.Value)
+            if (SelectedSplitMode == PstSplitMode.Year && yearFrom.HasValue && yearTo.HasValue && yearFrom.Value > yearTo.Value)
             { _dialogs.ShowError("The split start year must be less than or equal to the end year.", "Split PST"); return; }
 
             var splitSizeBytes = ParseSplitSizeBytes();

@@ -43,7 +43,7 @@ namespace PstViewer.Views
         /// </summary>
         private void AttachViewModel()
         {
-            _viewModel = DataContext as INotifyPropertyChanged;
+            _viewModel = (DataContext as WizardShellViewModel)?.Viewer;
             if (_viewModel != null)
             {
                 _viewModel.PropertyChanged += ViewModel_PropertyChanged;
@@ -66,7 +66,7 @@ namespace PstViewer.Views
 
         private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(WizardShellViewModel.PreviewDocument))
+            if (e.PropertyName != nameof(MainViewModel.PreviewDocument))
             {
                 return;
             }

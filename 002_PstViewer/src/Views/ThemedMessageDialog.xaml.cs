@@ -104,10 +104,10 @@ public partial class ThemedMessageDialog : Window
         var dialog = new ThemedMessageDialog(message, title, confirmation, destructive, error, folderPath, confirmText);
         // Prefers the active window so the dialog centres over whatever the user is working in,
         // falling back to the main window; with neither it opens unowned.
-        var ownerWindow = Application.Current?.Windows
+        var ownerWindow = System.Windows.Application.Current?.Windows
             .OfType<Window>()
             .FirstOrDefault(window => window.IsActive)
-            ?? Application.Current?.MainWindow;
+            ?? System.Windows.Application.Current?.MainWindow;
 
         // A window cannot own itself, and the new dialog may already be listed among the
         // application's windows.
