@@ -117,7 +117,7 @@ namespace PstViewer.Application
                         source.WorkingCopyChanged = !string.Equals(source.ClosingSha256, source.WorkingSha256, StringComparison.OrdinalIgnoreCase);
                         repository.SaveSource(source);
                     }
-                    _caseStore.SaveManifest(record);
+                    SaveManifests(record);
                     Audit("CASE_CLOSED", "CloseCase", "Case closed.");
                 }
                 finally
@@ -169,7 +169,7 @@ namespace PstViewer.Application
             lock (_gate)
             {
                 record.Sources.Add(source);
-                _caseStore.SaveManifest(record);
+                SaveManifests(record);
                 RequireRepository().SaveSource(source);
             }
             Audit("PST_IMPORTED", "AddPst", $"Working copy {source.WorkingPath} of {source.OriginalPath}; SHA-256 {source.WorkingSha256}", source.Id);
@@ -214,6 +214,12 @@ namespace PstViewer.Application
                 source.Id, result.Success ? "Information" : "Error");
         }
 
+        private void SaveManifests(CaseRecord record)
+        {
+            _caseStore.SaveManifest(record);
+            _caseStore.SaveSourceManifest(record);
+        }
+
         private void SaveIndexStatus(PstSourceRecord source, string status, IndexResult? result)
         {
             lock (_gate)
@@ -228,7 +234,7 @@ namespace PstViewer.Application
                 if (status == "Indexed") source.IndexedUtc = DateTime.UtcNow;
                 if (_currentCase == null || _repository == null) return;
                 _repository.SaveSource(source);
-                _caseStore.SaveManifest(_currentCase);
+                SaveManifests(_currentCase);
             }
         }
 

@@ -39,6 +39,7 @@ namespace PstViewer.Application
         Task<PstSourceRecord> CreateVerifiedWorkingCopyAsync(CaseRecord caseRecord, string sourcePstPath,
             IProgress<IndexProgress>? progress, CancellationToken cancellationToken);
         string ComputeSha256(string path);
+        void SaveSourceManifest(CaseRecord caseRecord);
         void AppendAuditFile(string caseRoot, AuditEventRecord record);
         void DeleteCase(string caseRoot);
     }
