@@ -6,7 +6,13 @@ namespace PstViewer.Domain
     public enum ExportFormat
     {
         Pdf = 0,
-        Print = 1
+        Print = 1,
+        Pst = 2,
+        Mbox = 3,
+        Msg = 4,
+        Eml = 5,
+        Emlx = 6,
+        Csv = 7
     }
 
     /// <summary>
