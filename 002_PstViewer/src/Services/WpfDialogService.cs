@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using PstViewer.Application.Interfaces;
-using PstViewer.Services.Interfaces;
 using System;
 using System.IO;
 using System.Windows;
