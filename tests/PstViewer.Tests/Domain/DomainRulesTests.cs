@@ -14,7 +14,7 @@ namespace PstViewer.Tests.Domain
         [InlineData(" ..hidden.. ", "hidden")]
         [InlineData("...", "fb")]
         [InlineData(null, "fb")]
-        public void Sanitize_ReplacesBadCharactersAndFallsBackWhenNothingRemains(string name, string expected)
+        public void Sanitize_ReplacesBadCharactersAndFallsBackWhenNothingRemains(string? name, string expected)
         {
             Assert.Equal(expected, FileNamePolicy.Sanitize(name, "fb"));
         }

@@ -40,7 +40,7 @@ namespace PstViewer.Tests.Storage
         [Theory]
         [InlineData(null)]
         [InlineData("  ")]
-        public void CreateCase_WithoutName_Throws(string name)
+        public void CreateCase_WithoutName_Throws(string? name)
         {
             using var temp = new TempFolder();
             Assert.Throws<InvalidOperationException>(() => _store.CreateCase(new NewCaseRequest { Name = name, OutputBaseFolder = temp.Path }));

@@ -41,7 +41,7 @@ namespace PstViewer.Tests.Storage
         [InlineData(null, null, false, null, "Lunch")]
         [InlineData(null, null, null, "F2", "Lunch")]
         [InlineData("2024-03-11", null, true, null, "")]
-        public void Search_FiltersByDateAttachmentsAndFolder(string from, string to, bool? hasAttachments, string folderKey, string expected)
+        public void Search_FiltersByDateAttachmentsAndFolder(string? from, string? to, bool? hasAttachments, string? folderKey, string expected)
         {
             using var index = new IndexedCase();
 
@@ -106,7 +106,7 @@ namespace PstViewer.Tests.Storage
             Assert.Empty(index.Search(new SearchCriteria { Text = "zebra" }));
         }
 
-        private static DateTime? Utc(string day) => day == null ? null
+        private static DateTime? Utc(string? day) => day == null ? null
             : DateTime.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
     }
 }
