@@ -1,0 +1,82 @@
+// Stand-in for the PstBuilder.Messaging library: own minimal Unicode PST writer written from [MS-PST]; not the original library.
+// This file: the public item types a caller fills in (message, recipient, file attachment) and the export result.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace PstBuilder.Messaging;
+
+/// <summary>One message to write. Times are UTC; Flags is PidTagMessageFlags (1 = read).</summary>
+public sealed class MessageItem
+{
+    public string MessageClass { get; set; } = "IPM.Note";
+    public string Subject { get; set; } = "";
+    public string Body { get; set; } = "";
+    public string? BodyHtml { get; set; }
+    public string DisplayTo { get; set; } = "";
+    public string SenderName { get; set; } = "";
+    public string SenderEmail { get; set; } = "";
+    public int Flags { get; set; }
+    public DateTime DeliveryTimeUtc { get; set; }
+    public DateTime SubmitTimeUtc { get; set; }
+    public DateTime CreationTimeUtc { get; set; }
+    public DateTime LastModificationTimeUtc { get; set; }
+    public IList<RecipientItem> Recipients { get; } = new List<RecipientItem>();
+    public IList<AttachmentItem> Attachments { get; } = new List<AttachmentItem>();
+}
+
+/// <summary>A recipient; RecipientType 1 = To, 2 = Cc, 3 = Bcc.</summary>
+public sealed class RecipientItem
+{
+    public string DisplayName { get; set; } = "";
+    public string EmailAddress { get; set; } = "";
+    public int RecipientType { get; set; } = 1;
+}
+
+/// <summary>A by-value file attachment. The file is read when the message is written, not here.</summary>
+public sealed class AttachmentItem
+{
+    private AttachmentItem(string sourcePath, string fileName, long length)
+    {
+        SourcePath = sourcePath;
+        FileName = fileName;
+        Length = length;
+    }
+
+    public string FileName { get; }
+    public string SourcePath { get; }
+    public long Length { get; }
+    public string? ContentId { get; set; }
+    public bool IsInline { get; set; }
+
+    public static AttachmentItem FromFile(string path, string fileName)
+    {
+        if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("An attachment path is required.", nameof(path));
+        var info = new FileInfo(path);
+        if (!info.Exists) throw new FileNotFoundException("The attachment file was not found.", path);
+        return new AttachmentItem(info.FullName, string.IsNullOrWhiteSpace(fileName) ? info.Name : fileName.Trim(), info.Length);
+    }
+}
+
+/// <summary>One written PST file. Name is the full path.</summary>
+public sealed class PstExportPart
+{
+    internal PstExportPart(string name, long sizeBytes, int messageCount)
+    {
+        Name = name;
+        SizeBytes = sizeBytes;
+        MessageCount = messageCount;
+    }
+
+    public string Name { get; }
+    public long SizeBytes { get; }
+    public int MessageCount { get; }
+}
+
+/// <summary>The files a session wrote, in order (always at least one).</summary>
+public sealed class PstExportResult
+{
+    internal PstExportResult(IReadOnlyList<PstExportPart> parts) => Parts = parts;
+
+    public IReadOnlyList<PstExportPart> Parts { get; }
+}

@@ -1,0 +1,341 @@
+// Stand-in for the PstBuilder.Messaging library: own minimal Unicode PST writer written from [MS-PST]; not the original library.
+// This file: the messaging layer ([MS-PST] 2.4) for one output file - message store, name-to-id map, table templates,
+// root folder, IPM subtree, Search Root, Deleted Items, user folders, messages with recipients and attachments,
+// and the size estimate a split session uses before adding a message.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace PstBuilder.Messaging;
+
+internal sealed class PstPart : IDisposable
+{
+    private const uint RowId = 0x67F20003, RowVer = 0x67F30003;
+    private const int TableText = 255;   // table cells hold at most this many characters; the message keeps the whole text
+
+    private static readonly uint[] HierarchyCols = { RowId, RowVer, 0x3001001F, 0x36020003, 0x36030003, 0x360A000B, 0x3613001F };
+    private static readonly uint[] ContentsCols =
+    {
+        RowId, RowVer, 0x00170003, 0x001A001F, 0x00360003, 0x0037001F, 0x00390040, 0x0042001F,
+        0x0E03001F, 0x0E04001F, 0x0E060040, 0x0E070003, 0x0E080003, 0x0E170003, 0x30080040
+    };
+    private static readonly uint[] RecipientCols = { RowId, RowVer, 0x0C150003, 0x0E0F000B, 0x0FFE0003, 0x3001001F, 0x3002001F, 0x3003001F, 0x300B0102, 0x39000003, 0x39FE001F };
+    private static readonly uint[] AttachmentCols = { RowId, RowVer, 0x0E200003, 0x3704001F, 0x37050003, 0x370B0003 };
+
+    private sealed class Folder
+    {
+        public uint Nid;
+        public string Name = "";
+        public string? Class;
+        public Folder? Parent;
+        public readonly List<Folder> Children = new();
+        public readonly List<object?[]> Rows = new();
+        public int Unread;
+    }
+
+    private readonly NdbWriter ndb;
+    private readonly string storeName;
+    private readonly byte[] uid = Guid.NewGuid().ToByteArray();
+    private readonly Folder root, ipm;
+    private readonly List<Folder> folders = new();
+    private readonly (long Bytes, int Blocks, int Nodes) baseline;
+    private uint nextFolder = 0x404, nextMessage = 0x10000;
+    private long pendingTableBytes;
+    private bool finished;
+
+    public PstPart(string tempPath, string storeName)
+    {
+        TempPath = tempPath;
+        this.storeName = storeName;
+        ndb = new NdbWriter(tempPath);
+        root = NewFolder(0x122, "", null, null);
+        root.Parent = root;
+        ipm = NewFolder(0x8022, "Top of Personal Folders", null, root);
+        NewFolder(0x8042, "Search Root", null, root);
+        NewFolder(0x8062, "Deleted Items", "IPF.Note", ipm);
+        var nodes = FinalNodes();
+        var (end, blocks) = ndb.Measure(nodes, 0x4800);
+        baseline = (end - 0x4800, blocks, nodes.Count);
+    }
+
+    public string TempPath { get; }
+    public int Messages { get; private set; }
+    public long Length { get; private set; }
+
+    private Folder NewFolder(uint nid, string name, string? cls, Folder? parent)
+    {
+        var f = new Folder { Nid = nid, Name = name, Class = cls, Parent = parent };
+        parent?.Children.Add(f);
+        folders.Add(f);
+        return f;
+    }
+
+    /// <summary>"Inbox/Sub" (or with '\') as segments below the IPM subtree, without a leading "Top of ..." wrapper.</summary>
+    public static List<string> SplitPath(string? folderPath)
+    {
+        var segs = (folderPath ?? "").Split('/', '\\').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+        while (segs.Count > 0 && (segs[0].Equals("Top of Personal Folders", StringComparison.OrdinalIgnoreCase) || segs[0].Equals("Top of Outlook data file", StringComparison.OrdinalIgnoreCase)))
+            segs.RemoveAt(0);
+        if (segs.Count == 1 && segs[0].Equals("Root", StringComparison.OrdinalIgnoreCase)) segs.Clear();
+        return segs;
+    }
+
+    private Folder? Find(Folder parent, string name) => parent.Children.FirstOrDefault(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+
+    private Folder Resolve(List<string> segs, string containerClass)
+    {
+        var f = ipm;
+        foreach (var s in segs)
+            f = Find(f, s) ?? NewFolder((nextFolder++ << 5) | 0x02, s, string.IsNullOrWhiteSpace(containerClass) ? "IPF.Note" : containerClass, f);
+        return f;
+    }
+
+    private static string? Cut(string? s) => string.IsNullOrEmpty(s) ? null : s.Length > TableText ? s.Substring(0, TableText) : s;
+
+    private static long RowCost(object?[] row) => 88 + row.Sum(v => v is string s ? 2 * s.Length + 2 : 0);
+
+    /// <summary>
+    /// Whether the file would stay within <paramref name="max"/> bytes with this message added. Message blocks are measured
+    /// exactly; tables, folders and B-tree pages written at Finish are over-estimated.
+    /// </summary>
+    public bool Fits(Node message, object?[] row, List<string> segs, long max)
+    {
+        var (end, blocks) = ndb.Measure(new[] { message }, ndb.Position);
+        var f = ipm;
+        var newFolders = 0;
+        foreach (var s in segs)
+        {
+            var next = f is null ? null : Find(f, s);
+            if (next is null) newFolders++;
+            f = next;
+        }
+        var tables = pendingTableBytes + RowCost(row);
+        var extra = baseline.Bytes + (folders.Count - 4 + newFolders) * 3072L + tables * 115 / 100 + 64 * (tables / 4000) + 4096;
+        blocks += ndb.BlockCount + baseline.Blocks + (folders.Count - 4 + newFolders) * 6 + (int)(tables / 3000) + 4;
+        var nodes = ndb.NodeCount + 1 + baseline.Nodes + (folders.Count - 4 + newFolders) * 4;
+        for (long left = extra; left > 0; left -= 8192) NdbWriter.Alloc(ref end, Math.Min(8192, left), 64);
+        for (var pages = Pages(nodes, 15) + Pages(blocks, 20); pages > 0; pages--) NdbWriter.Alloc(ref end, 512, 512);
+        return NdbWriter.FileEnd(end) <= max;
+    }
+
+    private static long Pages(long n, int leaf)
+    {
+        long total = 0, c = Math.Max(1, (n + leaf - 1) / leaf);
+        for (total = c; c > 1; total += c) c = (c + 19) / 20;
+        return total;
+    }
+
+    public void Add(Node message, object?[] row, List<string> segs, string containerClass, bool unread)
+    {
+        var folder = Resolve(segs, containerClass);
+        message.Nid = (nextMessage++ << 5) | 0x04;
+        message.Parent = folder.Nid;
+        ndb.WriteNode(message);
+        row[0] = (int)message.Nid;
+        folder.Rows.Add(row);
+        if (unread) folder.Unread++;
+        pendingTableBytes += RowCost(row);
+        Messages++;
+    }
+
+    private static byte[] EntryId(byte[] uid, uint nid)
+    {
+        var e = new byte[24];
+        Buffer.BlockCopy(uid, 0, e, 4, 16);
+        Bin.W32(e, 20, nid);
+        return e;
+    }
+
+    private static Node Pc(uint nid, uint parent, IEnumerable<Prop> props)
+    {
+        var n = new Node { Nid = nid, Parent = parent };
+        Ltp.BuildPc(n, props);
+        return n;
+    }
+
+    private static Node Tc(uint nid, uint[] cols, IReadOnlyList<object?[]> rows)
+    {
+        var n = new Node { Nid = nid };
+        Ltp.BuildTc(n, cols, rows);
+        return n;
+    }
+
+    /// <summary>Every node written at Finish: store, name map, templates, and each folder's PC and three tables.</summary>
+    private List<Node> FinalNodes()
+    {
+        var nodes = new List<Node>
+        {
+            Pc(0x21, 0, new[]
+            {
+                new Prop(0x0FF9, PropType.Binary, uid),
+                new Prop(0x3001, PropType.Unicode, storeName),
+                new Prop(0x35DF, PropType.Long, 0x89),
+                new Prop(0x35E0, PropType.Binary, EntryId(uid, 0x8022)),
+                new Prop(0x35E3, PropType.Binary, EntryId(uid, 0x8062)),
+                new Prop(0x35E7, PropType.Binary, EntryId(uid, 0x8042)),
+            }),
+            Pc(0x61, 0, new[] { new Prop(0x0001, PropType.Long, 251) }),
+            Tc(0x60D, HierarchyCols, Array.Empty<object?[]>()),
+            Tc(0x60E, ContentsCols, Array.Empty<object?[]>()),
+            Tc(0x60F, ContentsCols, Array.Empty<object?[]>()),
+            Tc(0x671, AttachmentCols, Array.Empty<object?[]>()),
+            Tc(0x692, RecipientCols, Array.Empty<object?[]>()),
+        };
+        foreach (var f in folders)
+        {
+            var props = new List<Prop>
+            {
+                new(0x3602, PropType.Long, f.Rows.Count),
+                new(0x3603, PropType.Long, f.Unread),
+                new(0x360A, PropType.Boolean, f.Children.Count > 0),
+            };
+            if (f.Name.Length > 0) props.Add(new Prop(0x3001, PropType.Unicode, f.Name));
+            if (f.Class != null) props.Add(new Prop(0x3613, PropType.Unicode, f.Class));
+            nodes.Add(Pc(f.Nid, f.Parent!.Nid, props));
+            var baseNid = f.Nid & ~0x1Fu;
+            nodes.Add(Tc(baseNid | 0x0D, HierarchyCols, f.Children.Select(c => new object?[]
+                { (int)c.Nid, 1, c.Name, c.Rows.Count, c.Unread, c.Children.Count > 0, c.Class }).ToList()));
+            nodes.Add(Tc(baseNid | 0x0E, ContentsCols, f.Rows));
+            nodes.Add(Tc(baseNid | 0x0F, ContentsCols, Array.Empty<object?[]>()));
+        }
+        return nodes;
+    }
+
+    /// <summary>Writes the folders, tables, B-trees, maps and header, and closes the file.</summary>
+    public void Finish()
+    {
+        if (finished) return;
+        foreach (var n in FinalNodes()) ndb.WriteNode(n);
+        Length = ndb.Finish();
+        ndb.Dispose();
+        finished = true;
+    }
+
+    public void Dispose() => ndb.Dispose();
+
+    private static DateTime? Time(DateTime t) => t.Year > 1601 ? t : null;
+
+    private static void Add(List<Prop> props, ushort id, ushort type, object? value)
+    {
+        if (value is null || value is string { Length: 0 }) return;
+        props.Add(new Prop(id, type, value));
+    }
+
+    /// <summary>
+    /// Builds the message node (PC, recipient table, attachment table and attachment objects) and its contents-table row;
+    /// the NID and parent are set when it is added to a part.
+    /// </summary>
+    public static Node BuildMessage(MessageItem m, out object?[] row)
+    {
+        var node = new Node();
+        var recipients = m.Recipients.Where(r => r != null).ToList();
+        string Line(int type) => string.Join("; ", recipients.Where(r => (r.RecipientType is 2 or 3 ? r.RecipientType : 1) == type)
+            .Select(r => string.IsNullOrWhiteSpace(r.DisplayName) ? r.EmailAddress : r.DisplayName));
+        var to = string.IsNullOrWhiteSpace(m.DisplayTo) ? Line(1) : m.DisplayTo;
+        string cc = Line(2), bcc = Line(3);
+        var html = string.IsNullOrEmpty(m.BodyHtml) ? null : Encoding.UTF8.GetBytes(m.BodyHtml);
+        var files = m.Attachments.Where(a => a != null).ToList();
+        var flags = m.Flags | (files.Count > 0 ? 0x10 : 0);
+        var size = (int)Math.Min(int.MaxValue, 1024L + 2L * ((m.Subject?.Length ?? 0) + (m.Body?.Length ?? 0)) + (html?.Length ?? 0) + files.Sum(a => a.Length + 512));
+        var cls = string.IsNullOrWhiteSpace(m.MessageClass) ? "IPM.Note" : m.MessageClass;
+
+        var props = new List<Prop>();
+        Add(props, 0x001A, PropType.Unicode, cls);
+        Add(props, 0x0017, PropType.Long, 1);
+        Add(props, 0x0036, PropType.Long, 0);
+        Add(props, 0x0037, PropType.Unicode, m.Subject);
+        Add(props, 0x0E1D, PropType.Unicode, m.Subject);
+        Add(props, 0x0070, PropType.Unicode, m.Subject);
+        Add(props, 0x1000, PropType.Unicode, m.Body);
+        if (html != null)
+        {
+            Add(props, 0x1013, PropType.Binary, html);
+            Add(props, 0x3FDE, PropType.Long, 65001);
+        }
+        Add(props, 0x1016, PropType.Long, html != null ? 3 : 1);
+        Add(props, 0x0E04, PropType.Unicode, to);
+        Add(props, 0x0E03, PropType.Unicode, cc);
+        Add(props, 0x0E02, PropType.Unicode, bcc);
+        Add(props, 0x0C1A, PropType.Unicode, m.SenderName);
+        Add(props, 0x0042, PropType.Unicode, m.SenderName);
+        if (!string.IsNullOrWhiteSpace(m.SenderEmail))
+        {
+            foreach (var id in new ushort[] { 0x0C1F, 0x5D01, 0x0065, 0x5D02 }) Add(props, id, PropType.Unicode, m.SenderEmail);
+            Add(props, 0x0C1E, PropType.Unicode, "SMTP");
+            Add(props, 0x0064, PropType.Unicode, "SMTP");
+        }
+        Add(props, 0x0E07, PropType.Long, flags);
+        Add(props, 0x0E1B, PropType.Boolean, files.Count > 0);
+        Add(props, 0x0E08, PropType.Long, size);
+        Add(props, 0x0E17, PropType.Long, 0);
+        Add(props, 0x0E06, PropType.Time, Time(m.DeliveryTimeUtc));
+        Add(props, 0x0039, PropType.Time, Time(m.SubmitTimeUtc));
+        Add(props, 0x3007, PropType.Time, Time(m.CreationTimeUtc));
+        Add(props, 0x3008, PropType.Time, Time(m.LastModificationTimeUtc));
+        Add(props, 0x300B, PropType.Binary, Guid.NewGuid().ToByteArray());
+        Ltp.BuildPc(node, props);
+
+        var recipientNode = new Node { Nid = 0x692 };
+        Ltp.BuildTc(recipientNode, RecipientCols, recipients.Select((r, i) =>
+        {
+            var address = string.IsNullOrWhiteSpace(r.EmailAddress) ? null : r.EmailAddress.Trim();
+            return new object?[]
+            {
+                i, 1, r.RecipientType is 2 or 3 ? r.RecipientType : 1, true, 6,
+                string.IsNullOrWhiteSpace(r.DisplayName) ? address : r.DisplayName, address is null ? null : "SMTP", address,
+                address is null ? null : Encoding.ASCII.GetBytes("SMTP:" + address.ToUpperInvariant() + "\0"), 0, address
+            };
+        }).ToList());
+        node.Subs.Add(recipientNode);
+
+        if (files.Count > 0)
+        {
+            var rows = new List<object?[]>();
+            foreach (var a in files)
+            {
+                var att = new Node { Nid = node.NewSubNid(0x05) };
+                var name = a.FileName;
+                var shortName = ShortName(name);
+                var ap = new List<Prop>();
+                Add(ap, 0x0FFE, PropType.Long, 7);
+                Add(ap, 0x3705, PropType.Long, 1);
+                Add(ap, 0x0E20, PropType.Long, (int)Math.Min(int.MaxValue, a.Length));
+                Add(ap, 0x3701, PropType.Binary, new FileValue(a.SourcePath, a.Length));
+                Add(ap, 0x3707, PropType.Unicode, name);
+                Add(ap, 0x3704, PropType.Unicode, shortName);
+                Add(ap, 0x3703, PropType.Unicode, Path.GetExtension(name));
+                Add(ap, 0x3001, PropType.Unicode, name);
+                Add(ap, 0x370B, PropType.Long, -1);
+                Add(ap, 0x3712, PropType.Unicode, a.ContentId);
+                if (a.IsInline)
+                {
+                    Add(ap, 0x3714, PropType.Long, 4);
+                    Add(ap, 0x7FFE, PropType.Boolean, true);
+                }
+                Ltp.BuildPc(att, ap);
+                node.Subs.Add(att);
+                rows.Add(new object?[] { (int)att.Nid, 1, (int)Math.Min(int.MaxValue, a.Length), shortName, 1, -1 });
+            }
+            var table = new Node { Nid = 0x671 };
+            Ltp.BuildTc(table, AttachmentCols, rows);
+            node.Subs.Add(table);
+        }
+
+        row = new object?[]
+        {
+            0, 1, 1, Cut(cls), 0, Cut(m.Subject), Time(m.SubmitTimeUtc), Cut(m.SenderName),
+            Cut(cc), Cut(to), Time(m.DeliveryTimeUtc), flags, size, 0, Time(m.LastModificationTimeUtc)
+        };
+        return node;
+    }
+
+    private static string ShortName(string name)
+    {
+        static string Clean(string s, int max) => new string(s.ToUpperInvariant().Where(ch => char.IsAsciiLetterOrDigit(ch) || ch is '_' or '-').Take(max).ToArray());
+        var stem = Clean(Path.GetFileNameWithoutExtension(name), 8);
+        var ext = Clean(Path.GetExtension(name), 3);
+        return (stem.Length == 0 ? "ATTACH" : stem) + (ext.Length == 0 ? "" : "." + ext);
+    }
+}
