@@ -11,6 +11,7 @@ namespace PstViewer.Domain
         PublicKeyMissing = 3,
         SignerKeyNotFound = 4,
         Malformed = 5,
-        Error = 6
+        Error = 6,
+        NotSigned = 7
     }
 }

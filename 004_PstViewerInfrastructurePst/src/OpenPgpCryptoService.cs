@@ -114,7 +114,7 @@ namespace PstViewer.Infrastructure.Pst
                         {
                             // Without a keyring the result stays unverified and is marked
                             // indeterminate, not invalid.
-                            output.Status = SignatureVerificationStatus.Indeterminate;
+                            output.Status = SignatureVerificationStatus.PublicKeyMissing;
                             output.SignerName = String.Format("OpenPGP Key 0x{0:X16}", keyId);
                             output.StatusMessage = String.Format("Public key required to verify signer key 0x{0:X16}. The signature has not been cryptographically verified.", keyId);
                             return output;
@@ -128,7 +128,7 @@ namespace PstViewer.Infrastructure.Pst
                         {
                             // A keyring that lacks the signer key is reported as an invalid
                             // signer, distinct from a bad signature.
-                            output.Status = SignatureVerificationStatus.InvalidSigner;
+                            output.Status = SignatureVerificationStatus.SignerKeyNotFound;
                             output.SignerName = String.Format("OpenPGP Key 0x{0:X16}", keyId);
                             output.StatusMessage = String.Format("The selected public keyring does not contain signer key 0x{0:X16}.", keyId);
                             return output;

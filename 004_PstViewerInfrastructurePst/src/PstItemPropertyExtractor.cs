@@ -102,15 +102,15 @@ namespace PstViewer.Infrastructure.Pst
 
             // IM & Web
             var webPage = PropText(props, "PidTagBusinessHomePage", "0x3A51", "Web Page", "HomePage");
-            var imAddress = PropText(props, "PidTagInstantMessagingAddress", "0x3A71", "IM Address");
+            var imAddress = PropText(props, "PidTagInstantMessagingAddress", "0x8062", "IM Address");
 
             // Addresses (Work)
             var businessAddress = PropText(props, "PidTagPostalAddress", "0x3A15", "Work Address");
-            var businessStreet = PropText(props, "PidTagStreetAddress", "0x3A27", "Work Street");
-            var businessCity = PropText(props, "PidTagLocality", "0x3A28", "Work City");
-            var businessState = PropText(props, "PidTagStateOrProvince", "0x3A29", "Work State");
+            var businessStreet = PropText(props, "PidTagStreetAddress", "0x3A29", "Work Street");
+            var businessCity = PropText(props, "PidTagLocality", "0x3A27", "Work City");
+            var businessState = PropText(props, "PidTagStateOrProvince", "0x3A28", "Work State");
             var businessZip = PropText(props, "PidTagPostalCode", "0x3A2A", "Work Zip");
-            var businessCountry = PropText(props, "PidTagCountry", "0x3A2B", "Work Country");
+            var businessCountry = PropText(props, "PidTagCountry", "0x3A26", "Work Country");
 
             // Addresses (Home)
             var homeAddress = PropText(props, "PidTagHomeAddressStreet", "0x3A5D", "Home Address");
@@ -275,7 +275,7 @@ namespace PstViewer.Infrastructure.Pst
             if (percent == 0 && status == 2) percent = 100;
 
             var owner = PropText(props, "PidLidTaskOwner", "0x811F", "Owner") ?? msg.From;
-            var assigner = PropText(props, "PidLidTaskAssigner", "0x811E", "Assigner");
+            var assigner = PropText(props, "PidLidTaskAssigner", "0x8121", "Assigner");
             var reminderSet = PropBool(props, "PidLidReminderSet", "0x8503", "ReminderSet");
             var reminderTime = PropDate(props, "PidLidReminderTime", "0x8502", "ReminderTime");
             var actualEffort = PropInt(props, "PidLidTaskActualEffort", "0x8110", "ActualEffort") ?? 0;
@@ -332,7 +332,7 @@ namespace PstViewer.Infrastructure.Pst
         {
             // A missing colour defaults to 3, and every unlisted code, including 3, falls into the
             // yellow branches below.
-            int colorCode = PropInt(props, "PidLidNoteColor", "0x8700", "NoteColor") ?? 3;
+            int colorCode = PropInt(props, "PidLidNoteColor", "0x8B00", "NoteColor") ?? 3;
             string noteColorText = colorCode switch
             {
                 0 => "Blue",
@@ -362,8 +362,8 @@ namespace PstViewer.Infrastructure.Pst
                 _ => "#FFF176"
             };
 
-            int width = PropInt(props, "PidLidNoteWidth", "0x8701", "Width") ?? 240;
-            int height = PropInt(props, "PidLidNoteHeight", "0x8702", "Height") ?? 240;
+            int width = PropInt(props, "PidLidNoteWidth", "0x8B02", "Width") ?? 240;
+            int height = PropInt(props, "PidLidNoteHeight", "0x8B03", "Height") ?? 240;
 
             var created = PropDate(props, "PidTagCreationTime", "0x3007", "Created") ?? msg.SubmittedTime ?? msg.ReceivedTime;
             // Modified falls back to created, so a note that has only a creation time shows the
@@ -392,21 +392,20 @@ namespace PstViewer.Infrastructure.Pst
 
         private static JournalItemDetails ExtractJournal(XstMessage msg, List<XstProperty> props, string bodyText)
         {
-            // The same id string, 0x8700, is also a candidate in the note colour lookup; matching
-            // goes by name, so either lookup can pick up a property carrying that id.
+            // 0x8700 is the PidLidLogType LID; named properties report their LID as the id.
             var entryType = PropText(props, "PidLidLogType", "0x8700", "LogType", "Type") ?? "Phone call";
             var start = PropDate(props, "PidLidLogStart", "0x8706", "LogStart") ?? msg.SubmittedTime ?? msg.ReceivedTime;
             // A missing end defaults to 30 minutes after start, so when no duration is stored
             // either, the entry reports 30 min.
-            var end = PropDate(props, "PidLidLogEnd", "0x8707", "LogEnd") ?? start?.AddMinutes(30);
-            int durationMin = PropInt(props, "PidLidLogDuration", "0x8708", "Duration") ?? 0;
+            var end = PropDate(props, "PidLidLogEnd", "0x8708", "LogEnd") ?? start?.AddMinutes(30);
+            int durationMin = PropInt(props, "PidLidLogDuration", "0x8707", "Duration") ?? 0;
             // A stored duration of zero is treated as missing and recomputed from start and end,
             // with fractional minutes truncated.
             if (durationMin == 0 && start.HasValue && end.HasValue)
                 durationMin = (int)(end.Value - start.Value).TotalMinutes;
 
-            var company = PropText(props, "PidLidCompanies", "0x870C", "Company");
-            var contactName = PropText(props, "PidTagSenderName", "0x0C1F") ?? msg.From;
+            var company = PropText(props, "PidLidCompanies", "0x8539", "Company");
+            var contactName = PropText(props, "PidTagSenderName", "0x0C1A") ?? msg.From;
 
             // For example, 135 minutes gives "2 hr 15 min" and 45 minutes gives "45 min".
             string durationText = durationMin >= 60 ? $"{durationMin / 60} hr {durationMin % 60} min" : $"{durationMin} min";

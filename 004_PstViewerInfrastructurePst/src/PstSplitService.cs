@@ -158,7 +158,7 @@ public sealed class PstSplitService : IPstSplitService
         // Received time is preferred and sent time is the fallback. When neither exists, the
         // message falls under "Undated".
         var date = message.ReceivedUtc ?? message.SentUtc;
-        if (mode == PstSplitMode.Email)
+        if (mode == PstSplitMode.EmailId)
         {
             var addresses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             AddAddress(addresses, message.FromAddress);
@@ -170,8 +170,8 @@ public sealed class PstSplitService : IPstSplitService
         }
         return mode switch
         {
-            PstSplitMode.SingleFile => ["All emails"],
-            PstSplitMode.Day => [date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "Undated"],
+            PstSplitMode.None => ["All emails"],
+            PstSplitMode.Date => [date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "Undated"],
             PstSplitMode.Year => [date?.Year.ToString(CultureInfo.InvariantCulture) ?? "Undated"],
             PstSplitMode.Folder => [Value(message.FolderPath, "Root")],
             PstSplitMode.Category => [Value(message.Category, "Uncategorised")],
@@ -184,8 +184,8 @@ public sealed class PstSplitService : IPstSplitService
     public static IReadOnlyList<string> GetOutputGroupKeys(MessageDto message, PstSplitRequest request, int emailNumber)
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
-        if (request.OutputMode == PstSplitOutputMode.MergeMultipleSplitFiles) return GetGroupKeys(message, request.Mode);
-        if (request.OutputMode == PstSplitOutputMode.MergeToSingle) return ["Split result"];
+        if (request.OutputMode == PstSplitOutputMode.Grouped) return GetGroupKeys(message, request.Mode);
+        if (request.OutputMode == PstSplitOutputMode.SinglePst) return ["Split result"];
         // The number is padded to six digits, so "Email 000042 - Subject" sorts numerically up to
         // 999999 messages.
         return [$"Email {emailNumber.ToString("D6", CultureInfo.InvariantCulture)} - {Value(message?.Subject, "No subject")}"];
@@ -198,11 +198,11 @@ public sealed class PstSplitService : IPstSplitService
         // A date bound excludes undated messages, while no bound lets them through.
         return request.Mode switch
         {
-            PstSplitMode.Day => (!request.DateFrom.HasValue || (date.HasValue && date.Value.Date >= request.DateFrom.Value.Date)) && (!request.DateTo.HasValue || (date.HasValue && date.Value.Date <= request.DateTo.Value.Date)),
+            PstSplitMode.Date => (!request.DateFrom.HasValue || (date.HasValue && date.Value.Date >= request.DateFrom.Value.Date)) && (!request.DateTo.HasValue || (date.HasValue && date.Value.Date <= request.DateTo.Value.Date)),
             PstSplitMode.Year => (!request.YearFrom.HasValue || (date.HasValue && date.Value.Year >= request.YearFrom.Value)) && (!request.YearTo.HasValue || (date.HasValue && date.Value.Year <= request.YearTo.Value)),
             PstSplitMode.Folder => string.IsNullOrWhiteSpace(request.FolderPath) || string.Equals(message.FolderPath ?? string.Empty, request.FolderPath.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase) || (message.FolderPath ?? string.Empty).StartsWith(request.FolderPath.TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase) || (message.FolderPath ?? string.Empty).StartsWith(request.FolderPath.TrimEnd('\\', '/') + "/", StringComparison.OrdinalIgnoreCase),
             PstSplitMode.Category => string.IsNullOrWhiteSpace(request.Category) || request.Category.Equals("None", StringComparison.OrdinalIgnoreCase) || request.Category.Equals("All", StringComparison.OrdinalIgnoreCase) || string.Equals(message.Category, request.Category, StringComparison.OrdinalIgnoreCase),
-            PstSplitMode.Email => string.IsNullOrWhiteSpace(request.FilterText) || Contains(message.FromAddress, request.FilterText) || (message.Recipients ?? []).Any(r => Contains(r.EmailAddress, request.FilterText)),
+            PstSplitMode.EmailId => string.IsNullOrWhiteSpace(request.FilterText) || Contains(message.FromAddress, request.FilterText) || (message.Recipients ?? []).Any(r => Contains(r.EmailAddress, request.FilterText)),
             PstSplitMode.Sender => string.IsNullOrWhiteSpace(request.FilterText) || Contains(message.FromAddress, request.FilterText) || Contains(message.FromName, request.FilterText),
             PstSplitMode.Subject => string.IsNullOrWhiteSpace(request.FilterText) || Contains(message.Subject, request.FilterText),
             _ => true
@@ -298,7 +298,7 @@ public static class RecipientText
     /// The first argument that holds a parsable address wins. When none does, the result is an
     /// empty string.
     /// </summary>
-    public static string ResolveAddress(string? address, string? displayName, string? fallbackAddress)
+    public static string ResolveAddress(string? address, string? displayName, string? fallbackAddress = null)
     {
         var resolved = CleanAddress(address);
         if (string.IsNullOrWhiteSpace(resolved)) resolved = CleanAddress(displayName);

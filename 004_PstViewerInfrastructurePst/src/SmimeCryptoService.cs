@@ -30,7 +30,7 @@ namespace PstViewer.Infrastructure.Pst
             // Null and empty input both count as unsigned, not as an error.
             if (signatureBytes == null || signatureBytes.Length == 0)
             {
-                result.Status = SignatureVerificationStatus.Unsigned;
+                result.Status = SignatureVerificationStatus.NotSigned;
                 result.StatusMessage = "No S/MIME digital signature data provided.";
                 return result;
             }
@@ -54,7 +54,7 @@ namespace PstViewer.Infrastructure.Pst
                 cms.Decode(signatureBytes);
                 if (cms.SignerInfos.Count == 0)
                 {
-                    result.Status = SignatureVerificationStatus.Unsigned;
+                    result.Status = SignatureVerificationStatus.NotSigned;
                     result.StatusMessage = "S/MIME PKCS #7 container contains no signer records.";
                     return result;
                 }
@@ -107,7 +107,7 @@ namespace PstViewer.Infrastructure.Pst
                     {
                         result.IsValid = true;
                         result.IsVerified = true;
-                        result.Status = SignatureVerificationStatus.Verified;
+                        result.Status = SignatureVerificationStatus.Valid;
                         result.StatusMessage = $"Digital signature is VALID and cryptographically verified. Signed by: {result.SignerName ?? "Signer"}.";
                     }
                     else
@@ -116,7 +116,7 @@ namespace PstViewer.Infrastructure.Pst
                         // IsVerified stays true here: the signature was checked, and only the
                         // certificate chain failed.
                         result.IsVerified = true;
-                        result.Status = SignatureVerificationStatus.InvalidSignature;
+                        result.Status = SignatureVerificationStatus.Invalid;
                         result.StatusMessage = $"Digital signature data is intact, but the signer certificate could not be validated: {chainError}";
                     }
                 }
@@ -124,7 +124,7 @@ namespace PstViewer.Infrastructure.Pst
                 {
                     result.IsValid = false;
                     result.IsVerified = true;
-                    result.Status = SignatureVerificationStatus.InvalidSignature;
+                    result.Status = SignatureVerificationStatus.Invalid;
                     result.StatusMessage = $"Digital signature verification failed: {cryptoEx.Message}";
                 }
 
@@ -138,7 +138,7 @@ namespace PstViewer.Infrastructure.Pst
             }
             catch (Exception ex)
             {
-                result.Status = SignatureVerificationStatus.VerificationError;
+                result.Status = SignatureVerificationStatus.Error;
                 result.IsVerified = false;
                 result.IsValid = false;
                 result.StatusMessage = $"Failed to parse S/MIME signature container: {ex.Message}";
