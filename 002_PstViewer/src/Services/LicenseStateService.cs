@@ -16,10 +16,12 @@ namespace PstViewer.Services
 
     /// <summary>
     /// The program's licence state. Enforcement is always on: paid features need an activation
-    /// the licence server has confirmed, which is stored locally and re-validated at start-up.
+    /// the licence server has confirmed in this run; the stored copy is re-validated at start-up.
     /// </summary>
     public sealed class LicenseStateService
     {
+        private bool _serverConfirmed;
+
         public LicenseStateService()
         {
             Activation = LicenseService.LoadStoredActivation();
@@ -31,7 +33,11 @@ namespace PstViewer.Services
 
         public bool IsEnforcementEnabled => LicenseEnforcement.IsEnabled;
 
-        public bool IsActivated => Activation != null && IsUsable(Activation);
+        /// <summary>
+        /// A stored file alone never activates: the server must have confirmed the activation in
+        /// this run, by ActivateAsync or ValidateStoredActivationAsync.
+        /// </summary>
+        public bool IsActivated => _serverConfirmed && Activation != null && IsUsable(Activation);
 
         public bool CanUsePaidFeatures => IsActivated;
 
@@ -69,6 +75,7 @@ namespace PstViewer.Services
             }
 
             LicenseService.SaveStoredActivation(activation);
+            _serverConfirmed = true;
             SetActivation(activation);
             return new LicenseActivationResult { Success = true, Activation = activation, Message = response.Message };
         }
@@ -95,11 +102,13 @@ namespace PstViewer.Services
             if (refreshed != null && IsUsable(refreshed))
             {
                 LicenseService.SaveStoredActivation(refreshed);
+                _serverConfirmed = true;
                 SetActivation(refreshed);
             }
             else
             {
                 LicenseService.DeleteStoredActivation();
+                _serverConfirmed = false;
                 SetActivation(null);
             }
         }

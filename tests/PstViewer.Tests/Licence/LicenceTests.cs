@@ -72,7 +72,7 @@ namespace PstViewer.Tests.Licence
         {
             LicenseService.SaveStoredActivation(new StoredLicenseActivation { LicenseKey = "PSTV-FAKE", Status = "active" });
             var state = new LicenseStateService();
-            Assert.True(state.IsActivated);            // as stored, before the server is asked
+            Assert.False(state.IsActivated);           // a stored file alone never activates
 
             await state.ValidateStoredActivationAsync();
 
