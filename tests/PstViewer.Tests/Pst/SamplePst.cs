@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using PstBuilder.Messaging;
@@ -61,6 +62,38 @@ namespace PstViewer.Tests.Pst
             string path = Path.Combine(folder, name);
             System.IO.File.WriteAllText(path, content);
             return path;
+        }
+
+        /// <summary>
+        /// Re-encodes a plain PST's data blocks with [MS-PST] permute (1) or cyclic (2) encoding, using the reader's
+        /// tables (their values were checked against readpst, which reads files encoded this way).
+        /// </summary>
+        public static string Encode(string plain, string target, byte method)
+        {
+            byte[] file = System.IO.File.ReadAllBytes(plain);
+            Type crypt = typeof(XstFile).Assembly.GetType("XstReader.Crypt");
+            var permute = (byte[])crypt.GetField("R", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            MethodInfo cyclic = crypt.GetMethod("Decode", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
+            void Walk(long page)
+            {
+                for (int i = 0, level = file[page + 491]; i < file[page + 488]; i++)
+                {
+                    long entry = page + i * file[page + 490];
+                    if (level > 0) { Walk(BitConverter.ToInt64(file, (int)entry + 16)); continue; }
+                    ulong bid = BitConverter.ToUInt64(file, (int)entry);
+                    if ((bid & 2) != 0) continue;
+                    var block = new byte[BitConverter.ToUInt16(file, (int)entry + 16)];
+                    long at = BitConverter.ToInt64(file, (int)entry + 8);
+                    Array.Copy(file, at, block, 0, block.Length);
+                    if (method == 1) for (int b = 0; b < block.Length; b++) block[b] = permute[block[b]];
+                    else cyclic.Invoke(null, new object[] { block, method, (uint)bid });
+                    block.CopyTo(file, at);
+                }
+            }
+            Walk(BitConverter.ToInt64(file, 0xF0));
+            file[0x201] = method;
+            System.IO.File.WriteAllBytes(target, file);
+            return target;
         }
 
         /// <summary>The real worker, started from the test output folder (the worker project is referenced).</summary>

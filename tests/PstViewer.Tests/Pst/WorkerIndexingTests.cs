@@ -68,6 +68,19 @@ namespace PstViewer.Tests.Pst
         }
 
         [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void Reads_permute_and_cyclic_encoded_files(byte method)
+        {
+            using var temp = new TempFolder();
+            string plain = SamplePst.Create(temp.Path);
+            string encoded = SamplePst.Encode(plain, Path.Combine(temp.Path, "encoded.pst"), method);
+
+            Assert.Equal(SamplePst.ReadBack(plain), SamplePst.ReadBack(encoded));
+            Assert.Equal(4, SamplePst.ReadBack(encoded).Count);
+        }
+
+        [Theory]
         [InlineData(null, "The PST working copy was not found.")]
         [InlineData("text", "Unknown file header (not a standard PST/OST container)")]
         [InlineData("ansi", "This is an ANSI PST file (Outlook 97-2002 format, version 14)")]
