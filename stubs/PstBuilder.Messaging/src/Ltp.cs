@@ -91,7 +91,7 @@ internal sealed class Heap
             var next = new List<(byte[] Key, byte[] Data)>();
             for (var i = 0; i < current.Count; i += per)
             {
-                var chunk = current.Skip(i).Take(per).ToList();
+                var chunk = current.GetRange(i, Math.Min(per, current.Count - i));
                 var buf = new byte[chunk.Count * recSize];
                 for (var j = 0; j < chunk.Count; j++)
                 {

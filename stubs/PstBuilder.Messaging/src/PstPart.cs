@@ -42,7 +42,7 @@ internal sealed class PstPart : IDisposable
     private readonly List<Folder> folders = new();
     private readonly (long Bytes, int Blocks, int Nodes) baseline;
     private uint nextFolder = 0x404, nextMessage = 0x10000;
-    private long pendingTableBytes;
+    private long pendingTableBytes, folderBytes;
     private bool finished;
 
     public PstPart(string tempPath, string storeName)
@@ -88,7 +88,15 @@ internal sealed class PstPart : IDisposable
     {
         var f = ipm;
         foreach (var s in segs)
-            f = Find(f, s) ?? NewFolder((nextFolder++ << 5) | 0x02, s, string.IsNullOrWhiteSpace(containerClass) ? "IPF.Note" : containerClass, f);
+        {
+            var next = Find(f, s);
+            if (next is null)
+            {
+                next = NewFolder((nextFolder++ << 5) | 0x02, s, string.IsNullOrWhiteSpace(containerClass) ? "IPF.Note" : containerClass, f);
+                folderBytes += FolderCost(s);
+            }
+            f = next;
+        }
         return f;
     }
 
@@ -104,26 +112,32 @@ internal sealed class PstPart : IDisposable
     {
         var (end, blocks) = ndb.Measure(new[] { message }, ndb.Position);
         var f = ipm;
-        var newFolders = 0;
+        long newFolders = 0, newFolderBytes = 0;
         foreach (var s in segs)
         {
-            var next = f is null ? null : Find(f, s);
-            if (next is null) newFolders++;
-            f = next;
+            f = f is null ? null : Find(f, s);
+            if (f is null)
+            {
+                newFolders++;
+                newFolderBytes += FolderCost(s);
+            }
         }
         var tables = pendingTableBytes + RowCost(row);
-        var extra = baseline.Bytes + (folders.Count - 4 + newFolders) * 3072L + tables * 115 / 100 + 64 * (tables / 4000) + 4096;
-        blocks += ndb.BlockCount + baseline.Blocks + (folders.Count - 4 + newFolders) * 6 + (int)(tables / 3000) + 4;
+        var extra = baseline.Bytes + folderBytes + newFolderBytes + tables * 115 / 100 + 64 * (tables / 4000) + 4096;
+        blocks += ndb.BlockCount + baseline.Blocks + (int)((folders.Count - 4 + newFolders) * 5 + tables / 3000) + 4;
         var nodes = ndb.NodeCount + 1 + baseline.Nodes + (folders.Count - 4 + newFolders) * 4;
-        for (long left = extra; left > 0; left -= 8192) NdbWriter.Alloc(ref end, Math.Min(8192, left), 64);
+        for (var left = extra; left > 0; left -= 8192) NdbWriter.Alloc(ref end, Math.Min(8192, left), 64);
         for (var pages = Pages(nodes, 15) + Pages(blocks, 20); pages > 0; pages--) NdbWriter.Alloc(ref end, 512, 512);
         return NdbWriter.FileEnd(end) <= max;
     }
 
+    /// <summary>Upper bound for a new folder's PC, three tables and its row in the parent's hierarchy table.</summary>
+    private static long FolderCost(string name) => 1024 + 8L * name.Length;
+
     private static long Pages(long n, int leaf)
     {
-        long total = 0, c = Math.Max(1, (n + leaf - 1) / leaf);
-        for (total = c; c > 1; total += c) c = (c + 19) / 20;
+        long c = Math.Max(1, (n + leaf - 1) / leaf), total = c;
+        while (c > 1) total += c = (c + 19) / 20;
         return total;
     }
 
@@ -176,7 +190,14 @@ internal sealed class PstPart : IDisposable
                 new Prop(0x35E3, PropType.Binary, EntryId(uid, 0x8062)),
                 new Prop(0x35E7, PropType.Binary, EntryId(uid, 0x8042)),
             }),
-            Pc(0x61, 0, new[] { new Prop(0x0001, PropType.Long, 251) }),
+            Pc(0x61, 0, new[]
+            {
+                new Prop(0x0001, PropType.Long, 251),
+                // One entry (PSETID_Common, LID 0x8501 -> 0x8000): readers such as libpff refuse an empty entry stream.
+                new Prop(0x0002, PropType.Binary, new Guid("00062008-0000-0000-C000-000000000046").ToByteArray()),
+                new Prop(0x0003, PropType.Binary, new byte[] { 0x01, 0x85, 0, 0, 3 << 1, 0, 0, 0 }),
+                new Prop(0x0004, PropType.Binary, Array.Empty<byte>()),
+            }),
             Tc(0x60D, HierarchyCols, Array.Empty<object?[]>()),
             Tc(0x60E, ContentsCols, Array.Empty<object?[]>()),
             Tc(0x60F, ContentsCols, Array.Empty<object?[]>()),
