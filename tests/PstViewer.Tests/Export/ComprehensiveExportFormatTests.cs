@@ -8,7 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using MimeKit;
 using PstViewer.Domain;
+using PstViewer.Infrastructure.Pst;
 using PstViewer.Infrastructure.Reporting;
+using PstViewer.Tests.Pst;
 using Xunit;
 
 namespace PstViewer.Tests.Export
@@ -93,6 +95,30 @@ namespace PstViewer.Tests.Export
             Assert.Contains("Body text 2", msg.BodyText);
             Assert.Equal("alice@example.com", msg.Sender.Email);
             Assert.Equal("notes2.txt", Assert.Single(msg.Attachments.OfType<MsgReader.Outlook.Storage.Attachment>()).FileName);
+        }
+
+        [Fact]
+        public async Task Pst_ReadsBackThroughDirectPstReader()
+        {
+            var result = await Export(ExportFormat.Pst);
+
+            AssertSummary(result, 1);
+            Assert.Equal("Case-Export.pst", Path.GetFileName(result.PrimaryOutputPath));
+            var (index, _, read) = await SamplePst.Index(new DirectPstReader(new SamplePst.NullLogger()), SamplePst.Request(result.PrimaryOutputPath, Path.Combine(_temp.Path, "case")));
+            Assert.Equal(2, read.Count);
+            foreach (var msg in read.OrderBy(m => m.Subject))
+            {
+                int n = msg.Subject == "Quarterly report 1" ? 1 : 2;
+                Assert.Equal($"Quarterly report {n}", msg.Subject);
+                Assert.EndsWith("Inbox", msg.FolderPath);
+                Assert.Equal("alice@example.com", msg.FromAddress);
+                Assert.Contains("bob@example.com", msg.ToLine);
+                Assert.Equal(new DateTime(2024, 3, n, 9, 30, 0, DateTimeKind.Utc), msg.SentUtc);
+                Assert.Contains($"Body html {n}", File.ReadAllText(msg.BodyHtmlPath));
+                var attachment = Assert.Single(msg.Attachments);
+                Assert.Equal($"notes{n}.txt", attachment.FileName);
+                Assert.Equal($"attachment {n}", File.ReadAllText(attachment.CachePath));
+            }
         }
 
         [Fact]
