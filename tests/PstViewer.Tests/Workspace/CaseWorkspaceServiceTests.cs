@@ -108,6 +108,14 @@ namespace PstViewer.Tests.Workspace
             Assert.Equal(1 + messages.Count, File.ReadAllLines(csv.OutputPath).Length);
             Assert.Contains("Team lunch", File.ReadAllText(csv.OutputPath));
 
+            // The export dialog's formats run on the records and cached files of the indexed case.
+            var eml = await _workspace.ComprehensiveExportService.ExecuteExportAsync(
+                new ExportRequest { Format = ExportFormat.Eml, OutputFolder = CasePaths.Exports(record.RootPath), BaseFileName = "x" },
+                messages.Where(m => m.HasAttachments).ToList(), _workspace.GetAttachments().ToList(), record, null, CancellationToken.None);
+            var mime = MimeKit.MimeMessage.Load(eml.PrimaryOutputPath);
+            Assert.Equal(("Quarterly report", "alice@example.com"), (mime.Subject, mime.From.Mailboxes.Single().Address));
+            Assert.Equal("report.csv", Assert.Single(mime.Attachments).ContentDisposition.FileName);
+
             var source = _workspace.GetSources().Single();
             var split = await _workspace.SplitPstAsync(new PstSplitRequest
             {
