@@ -10,7 +10,8 @@ namespace PstBuilder.Messaging;
 
 internal static class PropType
 {
-    public const ushort Long = 0x0003, Boolean = 0x000B, Unicode = 0x001F, Time = 0x0040, Binary = 0x0102;
+    public const ushort Long = 0x0003, Double = 0x0005, Boolean = 0x000B, Object = 0x000D, Unicode = 0x001F, Time = 0x0040,
+        Binary = 0x0102, MultipleUnicode = 0x101F;
 }
 
 /// <summary>A file whose bytes are a binary property value (attachment data), read when written.</summary>
@@ -169,6 +170,7 @@ internal static class Ltp
                 PropType.Long => (uint)(int)p.Value,
                 PropType.Boolean => (bool)p.Value ? 1u : 0u,
                 PropType.Time => heap.Alloc(Eight(p.Value)),
+                PropType.Double => heap.Alloc(BitConverter.GetBytes((double)p.Value)),
                 _ => heap.Value(p.Value)
             });
             records.Add((BitConverter.GetBytes(p.Id), d));

@@ -1,5 +1,6 @@
 // Stand-in for the PstBuilder.Messaging library: own minimal Unicode PST writer written from [MS-PST]; not the original library.
-// This file: the public item types a caller fills in (message, recipient, file attachment) and the export result.
+// This file: the public item types a caller fills in (message, recipient, extra property, file or embedded-message
+// attachment) and the export result.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,26 @@ public sealed class MessageItem
     public DateTime LastModificationTimeUtc { get; set; }
     public IList<RecipientItem> Recipients { get; } = new List<RecipientItem>();
     public IList<AttachmentItem> Attachments { get; } = new List<AttachmentItem>();
+    /// <summary>Further properties (tagged or named); one with the ID of a property set above replaces it.</summary>
+    public IList<PropertyItem> Properties { get; } = new List<PropertyItem>();
+}
+
+/// <summary>
+/// An extra message property: tagged (<c>new(0x3A29, "1 Main St")</c>), named by LID (<c>new(set, 0x8062, "im")</c>) or by
+/// string (<c>new(set, "Keywords", new[] { "a" })</c>). Value: string, string[], int, bool, double, DateTime (UTC) or byte[].
+/// Named properties get their ID from the file's name-to-id map.
+/// </summary>
+public sealed class PropertyItem
+{
+    public PropertyItem(ushort tag, object value) => (Id, Value) = (tag, value ?? throw new ArgumentNullException(nameof(value)));
+    public PropertyItem(Guid set, int lid, object value) : this(0, value) => (Set, Id) = (set, lid);
+    public PropertyItem(Guid set, string name, object value) : this(0, value) => (Set, Name) = (set, name ?? throw new ArgumentNullException(nameof(name)));
+
+    public Guid? Set { get; }
+    /// <summary>The property ID of a tagged property, or the LID of a named one.</summary>
+    public int Id { get; }
+    public string? Name { get; }
+    public object Value { get; }
 }
 
 /// <summary>A recipient; RecipientType 1 = To, 2 = Cc, 3 = Bcc.</summary>
@@ -33,19 +54,23 @@ public sealed class RecipientItem
     public int RecipientType { get; set; } = 1;
 }
 
-/// <summary>A by-value file attachment. The file is read when the message is written, not here.</summary>
+/// <summary>A by-value file attachment (the file is read when the message is written, not here) or an embedded message.</summary>
 public sealed class AttachmentItem
 {
-    private AttachmentItem(string sourcePath, string fileName, long length)
+    private AttachmentItem(string sourcePath, string fileName, long length, MessageItem? message = null)
     {
         SourcePath = sourcePath;
         FileName = fileName;
         Length = length;
+        Message = message;
     }
 
+    /// <summary>The file name, or an embedded message's display name.</summary>
     public string FileName { get; }
     public string SourcePath { get; }
     public long Length { get; }
+    /// <summary>The embedded message (afEmbeddedMessage), or null for a file.</summary>
+    public MessageItem? Message { get; }
     public string? ContentId { get; set; }
     public bool IsInline { get; set; }
 
@@ -55,6 +80,13 @@ public sealed class AttachmentItem
         var info = new FileInfo(path);
         if (!info.Exists) throw new FileNotFoundException("The attachment file was not found.", path);
         return new AttachmentItem(info.FullName, string.IsNullOrWhiteSpace(fileName) ? info.Name : fileName.Trim(), info.Length);
+    }
+
+    /// <summary>An attachment holding <paramref name="message"/> as an embedded message object, written when the outer one is.</summary>
+    public static AttachmentItem FromMessage(MessageItem message, string displayName)
+    {
+        ArgumentNullException.ThrowIfNull(message);
+        return new AttachmentItem("", string.IsNullOrWhiteSpace(displayName) ? message.Subject : displayName.Trim(), 0, message);
     }
 }
 

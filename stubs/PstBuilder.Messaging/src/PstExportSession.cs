@@ -19,6 +19,7 @@ public sealed class PstExportSession : IDisposable
     private readonly string storeName;
     private readonly long maxPartBytes;
     private readonly List<PstPart> parts = new();
+    private readonly NameMap names = new();
     private PstPart current;
     private bool completed;
     private bool disposed;
@@ -47,7 +48,7 @@ public sealed class PstExportSession : IDisposable
     private PstPart NewPart()
     {
         var temp = Path.Combine(Path.GetDirectoryName(path)!, $".{Path.GetFileNameWithoutExtension(path)}.{Guid.NewGuid():N}.pst.tmp");
-        var part = new PstPart(temp, storeName);
+        var part = new PstPart(temp, storeName, names);
         parts.Add(part);
         return part;
     }
@@ -67,7 +68,7 @@ public sealed class PstExportSession : IDisposable
             ArgumentNullException.ThrowIfNull(message);
             cancellationToken.ThrowIfCancellationRequested();
             var segs = PstPart.SplitPath(folderPath);
-            var node = PstPart.BuildMessage(message, out var row);
+            var node = PstPart.BuildMessage(message, names, out var row);
             if (maxPartBytes > 0 && current.Messages > 0 && !current.Fits(node, row, segs, maxPartBytes))
             {
                 current.Finish();

@@ -1,7 +1,8 @@
 // Stand-in for the PstBuilder.Messaging library: own minimal Unicode PST writer written from [MS-PST]; not the original library.
 // This file: the messaging layer ([MS-PST] 2.4) for one output file - message store, name-to-id map, table templates,
-// root folder, IPM subtree, Search Root, Deleted Items, user folders, messages with recipients and attachments,
-// and the size estimate a split session uses before adding a message.
+// root folder, IPM subtree, Search Root, Deleted Items, user folders, messages with recipients, extra (tagged and
+// named) properties, file and embedded-message attachments, and the size estimate a split session uses before adding
+// a message.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +37,7 @@ internal sealed class PstPart : IDisposable
     }
 
     private readonly NdbWriter ndb;
+    private readonly NameMap names;
     private readonly string storeName;
     private readonly byte[] uid = Guid.NewGuid().ToByteArray();
     private readonly Folder root, ipm;
@@ -45,10 +47,11 @@ internal sealed class PstPart : IDisposable
     private long pendingTableBytes, folderBytes;
     private bool finished;
 
-    public PstPart(string tempPath, string storeName)
+    public PstPart(string tempPath, string storeName, NameMap names)
     {
         TempPath = tempPath;
         this.storeName = storeName;
+        this.names = names;
         ndb = new NdbWriter(tempPath);
         root = NewFolder(0x122, "", null, null);
         root.Parent = root;
@@ -123,7 +126,7 @@ internal sealed class PstPart : IDisposable
             }
         }
         var tables = pendingTableBytes + RowCost(row);
-        var extra = baseline.Bytes + folderBytes + newFolderBytes + tables * 115 / 100 + 64 * (tables / 4000) + 4096;
+        var extra = baseline.Bytes + names.Bytes + folderBytes + newFolderBytes + tables * 115 / 100 + 64 * (tables / 4000) + 4096;
         blocks += ndb.BlockCount + baseline.Blocks + (int)((folders.Count - 4 + newFolders) * 5 + tables / 3000) + 4;
         var nodes = ndb.NodeCount + 1 + baseline.Nodes + (folders.Count - 4 + newFolders) * 4;
         for (var left = extra; left > 0; left -= 8192) NdbWriter.Alloc(ref end, Math.Min(8192, left), 64);
@@ -190,14 +193,7 @@ internal sealed class PstPart : IDisposable
                 new Prop(0x35E3, PropType.Binary, EntryId(uid, 0x8062)),
                 new Prop(0x35E7, PropType.Binary, EntryId(uid, 0x8042)),
             }),
-            Pc(0x61, 0, new[]
-            {
-                new Prop(0x0001, PropType.Long, 251),
-                // One entry (PSETID_Common, LID 0x8501 -> 0x8000): readers such as libpff refuse an empty entry stream.
-                new Prop(0x0002, PropType.Binary, new Guid("00062008-0000-0000-C000-000000000046").ToByteArray()),
-                new Prop(0x0003, PropType.Binary, new byte[] { 0x01, 0x85, 0, 0, 3 << 1, 0, 0, 0 }),
-                new Prop(0x0004, PropType.Binary, Array.Empty<byte>()),
-            }),
+            Pc(0x61, 0, names.Props()),
             Tc(0x60D, HierarchyCols, Array.Empty<object?[]>()),
             Tc(0x60E, ContentsCols, Array.Empty<object?[]>()),
             Tc(0x60F, ContentsCols, Array.Empty<object?[]>()),
@@ -248,7 +244,7 @@ internal sealed class PstPart : IDisposable
     /// Builds the message node (PC, recipient table, attachment table and attachment objects) and its contents-table row;
     /// the NID and parent are set when it is added to a part.
     /// </summary>
-    public static Node BuildMessage(MessageItem m, out object?[] row)
+    public static Node BuildMessage(MessageItem m, NameMap names, out object?[] row)
     {
         var node = new Node();
         var recipients = m.Recipients.Where(r => r != null).ToList();
@@ -259,7 +255,7 @@ internal sealed class PstPart : IDisposable
         var html = string.IsNullOrEmpty(m.BodyHtml) ? null : Encoding.UTF8.GetBytes(m.BodyHtml);
         var files = m.Attachments.Where(a => a != null).ToList();
         var flags = m.Flags | (files.Count > 0 ? 0x10 : 0);
-        var size = (int)Math.Min(int.MaxValue, 1024L + 2L * ((m.Subject?.Length ?? 0) + (m.Body?.Length ?? 0)) + (html?.Length ?? 0) + files.Sum(a => a.Length + 512));
+        var size = Size(m);
         var cls = string.IsNullOrWhiteSpace(m.MessageClass) ? "IPM.Note" : m.MessageClass;
 
         var props = new List<Prop>();
@@ -296,6 +292,22 @@ internal sealed class PstPart : IDisposable
         Add(props, 0x3007, PropType.Time, Time(m.CreationTimeUtc));
         Add(props, 0x3008, PropType.Time, Time(m.LastModificationTimeUtc));
         Add(props, 0x300B, PropType.Binary, Guid.NewGuid().ToByteArray());
+        foreach (var x in m.Properties.Where(x => x != null))
+        {
+            var id = x.Set is Guid set ? names.Id(set, x.Id, x.Name) : (ushort)x.Id;
+            props.RemoveAll(p => p.Id == id);
+            props.Add(x.Value switch
+            {
+                string s => new Prop(id, PropType.Unicode, s),
+                string[] a => new Prop(id, PropType.MultipleUnicode, MultiValue(a)),
+                int i => new Prop(id, PropType.Long, i),
+                bool b => new Prop(id, PropType.Boolean, b),
+                double d => new Prop(id, PropType.Double, d),
+                DateTime t => new Prop(id, PropType.Time, t),
+                byte[] b => new Prop(id, PropType.Binary, b),
+                _ => throw new ArgumentException("Unsupported property value type " + x.Value.GetType().Name + ".")
+            });
+        }
         Ltp.BuildPc(node, props);
 
         var recipientNode = new Node { Nid = 0x692 };
@@ -318,9 +330,30 @@ internal sealed class PstPart : IDisposable
             {
                 var att = new Node { Nid = node.NewSubNid(0x05) };
                 var name = a.FileName;
-                var shortName = ShortName(name);
                 var ap = new List<Prop>();
                 Add(ap, 0x0FFE, PropType.Long, 7);
+                if (a.Message != null)
+                {
+                    // afEmbeddedMessage: PidTagAttachDataObject points at a subnode of the attachment holding the message
+                    // (its PC, with its own recipient and attachment tables as subnodes of that subnode).
+                    var inner = BuildMessage(a.Message, names, out _);
+                    inner.Nid = node.NewSubNid(0x04);
+                    att.Subs.Add(inner);
+                    var innerSize = Size(a.Message);
+                    var obj = new byte[8];
+                    Bin.W32(obj, 0, inner.Nid);
+                    Bin.W32(obj, 4, (uint)innerSize);
+                    Add(ap, 0x3705, PropType.Long, 5);
+                    Add(ap, 0x0E20, PropType.Long, innerSize);
+                    Add(ap, 0x3701, PropType.Object, obj);
+                    Add(ap, 0x3001, PropType.Unicode, name);
+                    Add(ap, 0x370B, PropType.Long, -1);
+                    Ltp.BuildPc(att, ap);
+                    node.Subs.Add(att);
+                    rows.Add(new object?[] { (int)att.Nid, 1, innerSize, null, 5, -1 });
+                    continue;
+                }
+                var shortName = ShortName(name);
                 Add(ap, 0x3705, PropType.Long, 1);
                 Add(ap, 0x0E20, PropType.Long, (int)Math.Min(int.MaxValue, a.Length));
                 Add(ap, 0x3701, PropType.Binary, new FileValue(a.SourcePath, a.Length));
@@ -352,11 +385,104 @@ internal sealed class PstPart : IDisposable
         return node;
     }
 
+    private static int Size(MessageItem m) => (int)Math.Min(int.MaxValue, 1024L + 2L * ((m.Subject?.Length ?? 0) + (m.Body?.Length ?? 0))
+        + (string.IsNullOrEmpty(m.BodyHtml) ? 0 : Encoding.UTF8.GetByteCount(m.BodyHtml)) + m.Attachments.Where(a => a != null).Sum(a => (a.Message is null ? a.Length : Size(a.Message)) + 512));
+
+    /// <summary>[MS-PST] 2.3.3.4.2 multi-valued variable-size layout: count, offsets, then the UTF-16LE strings.</summary>
+    private static byte[] MultiValue(string[] values)
+    {
+        var data = values.Select(v => Encoding.Unicode.GetBytes(v ?? "")).ToList();
+        var b = new byte[4 + 4 * data.Count + data.Sum(d => d.Length)];
+        Bin.W32(b, 0, (uint)data.Count);
+        var at = 4 + 4 * data.Count;
+        for (var i = 0; i < data.Count; i++)
+        {
+            Bin.W32(b, 4 + 4 * i, (uint)at);
+            Buffer.BlockCopy(data[i], 0, b, at, data[i].Length);
+            at += data[i].Length;
+        }
+        return b;
+    }
+
     private static string ShortName(string name)
     {
         static string Clean(string s, int max) => new string(s.ToUpperInvariant().Where(ch => char.IsAsciiLetterOrDigit(ch) || ch is '_' or '-').Take(max).ToArray());
         var stem = Clean(Path.GetFileNameWithoutExtension(name), 8);
         var ext = Clean(Path.GetExtension(name), 3);
         return (stem.Length == 0 ? "ATTACH" : stem) + (ext.Length == 0 ? "" : "." + ext);
+    }
+}
+
+/// <summary>
+/// The name-to-id map ([MS-PST] 2.4.7), shared by the parts of a session: (property set, LID or name) -> 0x8000 + index.
+/// Written as the GUID, entry and string streams and the hash buckets of node 0x61.
+/// </summary>
+internal sealed class NameMap
+{
+    private const int Buckets = 251;
+    private static readonly Guid PsMapi = new("00020328-0000-0000-C000-000000000046"), PsPublicStrings = new("00020329-0000-0000-C000-000000000046");
+    private readonly List<(Guid Set, int Lid, string? Name)> entries = new();
+    private readonly List<Guid> guids = new();
+
+    // One entry from the start (PSETID_Common, LID 0x8501 -> 0x8000): readers such as libpff refuse an empty entry stream.
+    public NameMap() => Id(new Guid("00062008-0000-0000-C000-000000000046"), 0x8501, null);
+
+    /// <summary>Upper bound for the bytes the map's streams and buckets add to a file.</summary>
+    public long Bytes => entries.Sum(e => 64L + 2 * (e.Name?.Length ?? 0));
+
+    public ushort Id(Guid set, int lid, string? name)
+    {
+        var i = entries.FindIndex(e => e.Set == set && (name is null ? e.Name is null && e.Lid == lid : e.Name == name));
+        if (i >= 0) return (ushort)(0x8000 + i);
+        if (entries.Count >= 0x7FFF) throw new InvalidOperationException("Too many named properties for one PST.");
+        entries.Add((set, lid, name));
+        if (set != PsMapi && set != PsPublicStrings && !guids.Contains(set)) guids.Add(set);
+        return (ushort)(0x8000 + entries.Count - 1);
+    }
+
+    public IEnumerable<Prop> Props()
+    {
+        var entryStream = new byte[8 * entries.Count];
+        var strings = new List<byte>();
+        var buckets = new List<byte>[Buckets];
+        for (var i = 0; i < entries.Count; i++)
+        {
+            var (set, lid, name) = entries[i];
+            var guid = set == PsMapi ? 1 : set == PsPublicStrings ? 2 : 3 + guids.IndexOf(set);
+            var kind = (guid << 1) | (name is null ? 0 : 1);
+            uint key = (uint)lid, hash = (uint)lid;
+            if (name != null)
+            {
+                // NAMEID string entry: byte length, UTF-16LE text, padded to a 4-byte boundary; the bucket holds its CRC.
+                var text = Encoding.Unicode.GetBytes(name);
+                key = (uint)strings.Count;
+                hash = Bin.Crc(text, 0, text.Length);
+                strings.AddRange(BitConverter.GetBytes(text.Length));
+                strings.AddRange(text);
+                while (strings.Count % 4 != 0) strings.Add(0);
+            }
+            Record(entryStream, 8 * i, key, kind, i);
+            var bucket = buckets[(hash ^ (uint)kind) % Buckets] ??= new List<byte>();
+            var r = new byte[8];
+            Record(r, 0, hash, kind, i);
+            bucket.AddRange(r);
+        }
+        var props = new List<Prop>
+        {
+            new(0x0001, PropType.Long, Buckets),
+            new(0x0002, PropType.Binary, guids.SelectMany(g => g.ToByteArray()).ToArray()),
+            new(0x0003, PropType.Binary, entryStream),
+            new(0x0004, PropType.Binary, strings.ToArray()),
+        };
+        for (var b = 0; b < Buckets; b++)
+            if (buckets[b] != null) props.Add(new Prop((ushort)(0x1000 + b), PropType.Binary, buckets[b].ToArray()));
+        return props;
+    }
+
+    private static void Record(byte[] b, int o, uint key, int kind, int index)
+    {
+        Bin.W32(b, o, key);
+        Bin.W16(b, o + 4, kind);
+        Bin.W16(b, o + 6, index);
     }
 }

@@ -5,7 +5,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using PstBuilder.Messaging;
 using PstViewer.Contracts;
+using PstViewer.Domain;
 using Xunit;
 
 namespace PstViewer.Tests.Pst
@@ -45,7 +47,64 @@ namespace PstViewer.Tests.Pst
             MessageDto lunch = messages.Single(m => m.Subject == "Team lunch");
             Assert.Contains("Pizza <b>at noon</b>", File.ReadAllText(lunch.BodyHtmlPath));
             Assert.Equal("Pizza at noon", lunch.BodyText.Trim());
-            // The embedded-message path is not covered: the writer makes file attachments only.
+        }
+
+        [Fact]
+        public async Task An_embedded_message_is_cached_as_a_text_rendering()
+        {
+            using var temp = new TempFolder();
+            MessageItem inner = SamplePst.Message("Plan", "Dan", "dan@example.com", SamplePst.QuarterlySent, "Inner body.");
+            inner.Attachments.Add(AttachmentItem.FromFile(SamplePst.File(temp.Path, "inner.csv", SamplePst.ReportCsv), "inner.csv"));
+            MessageItem outer = SamplePst.Message("Fwd: Plan", "Alice", "alice@example.com", SamplePst.QuarterlySent.AddDays(1), "See below.");
+            outer.Attachments.Add(AttachmentItem.FromMessage(inner, "Plan.msg"));
+            string pst = SamplePst.Write(Path.Combine(temp.Path, "embedded.pst"), ("Inbox", outer));
+
+            var (result, _, messages) = await SamplePst.Index(SamplePst.Worker(), SamplePst.Request(pst, Path.Combine(temp.Path, "case")));
+
+            // No message row of its own and no cached copy of its own attachment: one attachment row, a .txt rendering.
+            Assert.True(result.Success, result.Message);
+            Assert.Equal((1, 1, 0), (result.MessageCount, result.AttachmentCount, result.ErrorCount));
+            AttachmentDto rendering = Assert.Single(Assert.Single(messages).Attachments);
+            Assert.Equal(("Plan.txt", ".txt", false, false), (rendering.FileName, rendering.Extension, rendering.IsInline, rendering.IsRisky));
+            Assert.Equal(new[] { "Subject: Plan", "From: Dan", "To: Bob <bob@example.com>", "Cc: Carol", "Date: 2021-03-04T10:00:00.0000000Z", "", "Inner body." },
+                File.ReadAllLines(rendering.CachePath));
+            byte[] bytes = File.ReadAllBytes(rendering.CachePath);
+            Assert.Equal((bytes.LongLength, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant()), (rendering.SizeBytes, rendering.Sha256));
+        }
+
+        [Fact]
+        public async Task Contact_and_appointment_fields_come_back_under_their_own_names()
+        {
+            using var temp = new TempFolder();
+            Guid address = new("00062004-0000-0000-C000-000000000046"), appointment = new("00062002-0000-0000-C000-000000000046");
+            var contact = new MessageItem { MessageClass = "IPM.Contact", Subject = "Ann Lee" };
+            foreach (var (tag, value) in new (ushort, string)[] { (0x3A06, "Ann"), (0x3A11, "Lee"), (0x3A16, "Contoso"), (0x3A26, "USA"),
+                (0x3A27, "Springfield"), (0x3A28, "IL"), (0x3A29, "1 Main St"), (0x3A2A, "62701"), (0x3A2B, "PO Box 9"), (0x3A59, "Shelbyville") })
+                contact.Properties.Add(new PropertyItem(tag, value));
+            contact.Properties.Add(new PropertyItem(address, 0x8062, "ann@im.example"));
+            contact.Properties.Add(new PropertyItem(address, 0x8083, "ann@example.com"));
+            contact.Properties.Add(new PropertyItem(address, 0x8005, "Lee, Ann"));
+            contact.Properties.Add(new PropertyItem(new Guid("00020329-0000-0000-C000-000000000046"), "Keywords", new[] { "Customer", "VIP" }));
+            var meeting = new MessageItem { MessageClass = "IPM.Appointment", Subject = "Review" };
+            meeting.Properties.Add(new PropertyItem(appointment, 0x8208, "Room 4"));
+            meeting.Properties.Add(new PropertyItem(appointment, 0x820D, SamplePst.QuarterlySent));
+            meeting.Properties.Add(new PropertyItem(appointment, 0x820E, SamplePst.QuarterlySent.AddMinutes(90)));
+            meeting.Properties.Add(new PropertyItem(appointment, 0x8205, 3));
+            meeting.Properties.Add(new PropertyItem(new Guid("00062008-0000-0000-C000-000000000046"), 0x8503, true));
+            string pst = SamplePst.Write(Path.Combine(temp.Path, "items.pst"), ("Contacts", contact), ("Calendar", meeting));
+
+            var (result, _, messages) = await SamplePst.Index(SamplePst.Worker(), SamplePst.Request(pst, Path.Combine(temp.Path, "case")));
+
+            Assert.True(result.Success, result.Message);
+            MessageDto card = messages.Single(m => m.Subject == "Ann Lee");
+            Assert.Equal(("Contacts", "IPM.Contact"), (card.Category, card.ItemClass));
+            var c = CategorySerializer.FromJson<ContactItemDetails>(card.ItemPropertiesJson);
+            Assert.Equal(("1 Main St", "Springfield", "IL", "62701", "USA"), (c.BusinessStreet, c.BusinessCity, c.BusinessState, c.BusinessPostalCode, c.BusinessCountry));
+            Assert.Equal(("Ann", "Lee", "Contoso", "Shelbyville"), (c.GivenName, c.Surname, c.Company, c.HomeCity));
+            Assert.Equal(("ann@im.example", "ann@example.com", "Lee, Ann", "Customer; VIP"), (c.ImAddress, c.Email1Address, c.FileAs, c.Categories));
+            var a = CategorySerializer.FromJson<AppointmentItemDetails>(messages.Single(m => m.Subject == "Review").ItemPropertiesJson);
+            Assert.Equal(("Room 4", SamplePst.QuarterlySent, SamplePst.QuarterlySent.AddMinutes(90), "1.5 hour(s)"), (a.Location, a.StartUtc, a.EndUtc, a.DurationText));
+            Assert.Equal(("Out of Office", true, "15 minutes before start"), (a.ShowTimeAs, a.IsReminderSet, a.ReminderDisplay));
         }
 
         [Fact]
