@@ -58,7 +58,7 @@ public sealed class CaseReportService : ICaseReportService
                 "Folder", "Item class", "Attachments", "Size (bytes)", "Review state", "Bookmarked", "Tags");
             foreach (var m in messages ?? Array.Empty<MessageRecord>())
             {
-                CsvRow(sb, m.Id.ToString(CultureInfo.InvariantCulture), CsvDate(m.SentUtc), CsvDate(m.ReceivedUtc), m.FromName,
+                CsvRow(sb, m.Id.ToString(CultureInfo.InvariantCulture), ComprehensiveExportService.UtcText(m.SentUtc), ComprehensiveExportService.UtcText(m.ReceivedUtc), m.FromName,
                     m.FromAddress, m.ToLine, m.CcLine, m.BccLine, m.Subject, m.FolderPath, m.ItemClass,
                     m.AttachmentCount.ToString(CultureInfo.InvariantCulture), m.SizeBytes.ToString(CultureInfo.InvariantCulture),
                     m.ReviewState.ToString(), m.IsBookmarked ? "Yes" : "No", m.Tags);
@@ -68,12 +68,9 @@ public sealed class CaseReportService : ICaseReportService
         });
     }
 
-    private static string CsvDate(DateTime? value) =>
-        value?.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? string.Empty;
-
     private static void CsvRow(StringBuilder sb, params string?[] values)
     {
-        sb.Append(string.Join(",", values.Select(v => "\"" + (v ?? string.Empty).Replace("\"", "\"\"") + "\""))).Append("\r\n");
+        sb.Append(string.Join(",", values.Select(ComprehensiveExportService.CsvField))).Append("\r\n");
     }
 
     private static Document BuildPdfDocument(CaseReportData data)
