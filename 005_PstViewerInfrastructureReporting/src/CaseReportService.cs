@@ -30,7 +30,7 @@ public sealed class CaseReportService : ICaseReportService
             var document = BuildPdfDocument(data);
             // RenderDocument must run before PdfDocument is saved, because the PDF pages exist
             // only after rendering.
-            var renderer = new PdfDocumentRenderer { Document = document };
+            var renderer = new PdfDocumentRenderer(true) { Document = document };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(stagingPath);
         });

@@ -44,7 +44,7 @@ namespace PstViewer.Application
             _reportService = reportService ?? throw new ArgumentNullException(nameof(reportService));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _splitService = splitService ?? throw new ArgumentNullException(nameof(splitService));
-            ComprehensiveExportService = exportService;
+            ComprehensiveExportService = exportService == null ? null : new AuditedExportService(this, exportService);
             DriveScanService = driveScanService;
         }
 
@@ -366,6 +366,30 @@ namespace PstViewer.Application
         {
             Audit(eventCode, operation, $"{result.OutputPath}; {result.SizeBytes} bytes; SHA-256 {result.Sha256}");
             return result;
+        }
+
+        /// <summary>Hands exports on to the export service and records each one in the case audit.</summary>
+        private sealed class AuditedExportService : IComprehensiveExportService
+        {
+            private readonly CaseWorkspaceService _workspace;
+            private readonly IComprehensiveExportService _inner;
+
+            public AuditedExportService(CaseWorkspaceService workspace, IComprehensiveExportService inner)
+            {
+                _workspace = workspace;
+                _inner = inner;
+            }
+
+            public async Task<ExportSummaryResult> ExecuteExportAsync(ExportRequest request, IReadOnlyList<MessageRecord> messages,
+                IReadOnlyList<AttachmentRecord> attachments, CaseRecord? caseRecord,
+                IProgress<ExportProgressInfo>? progress, CancellationToken cancellationToken)
+            {
+                var result = await _inner.ExecuteExportAsync(request, messages, attachments, caseRecord, progress, cancellationToken).ConfigureAwait(false);
+                _workspace.Audit(result.Success ? "EXPORT_COMPLETED" : "EXPORT_FAILED", "Export",
+                    $"{request.Format}: {result.TotalExported} item(s) to {result.PrimaryOutputPath ?? request.OutputFolder}; " + (result.Success ? "SHA-256 " + result.Sha256 : result.ErrorMessage),
+                    null, result.Success ? "Information" : "Error");
+                return result;
+            }
         }
 
         private void Audit(string eventCode, string operation, string details, string? sourceId = null, string level = "Information")

@@ -28,7 +28,7 @@ namespace PstViewer.Application
 
     /// <summary>
     /// Walks the given roots for Outlook data files (.pst, and .ost when asked), skipping folders
-    /// it may not read. Cancellation throws OperationCanceledException.
+    /// it may not read. On cancellation the walk stops and returns the files found so far.
     /// </summary>
     public sealed class DriveScanService : IDriveScanService
     {
@@ -41,9 +41,8 @@ namespace PstViewer.Application
                 var pending = new Stack<string>();
                 foreach (var root in roots) if (Directory.Exists(root)) pending.Push(root);
                 var scanned = 0;
-                while (pending.Count > 0)
+                while (pending.Count > 0 && !cancellationToken.IsCancellationRequested)
                 {
-                    cancellationToken.ThrowIfCancellationRequested();
                     var directory = pending.Pop();
                     scanned++;
                     if (scanned % 50 == 1)
@@ -69,9 +68,10 @@ namespace PstViewer.Application
                         // A folder that may not be read is skipped.
                     }
                 }
-                progress?.Report(new DriveScanProgress { DirectoriesScanned = scanned, StatusMessage = $"Scan complete: {found.Count} file(s) in {scanned:N0} folder(s)." });
+                if (!cancellationToken.IsCancellationRequested)
+                    progress?.Report(new DriveScanProgress { DirectoriesScanned = scanned, StatusMessage = $"Scan complete: {found.Count} file(s) in {scanned:N0} folder(s)." });
                 return found;
-            }, cancellationToken);
+            });
         }
     }
 }

@@ -32,7 +32,7 @@ namespace PstViewer.Tests.Export
                     Id = i, Subject = $"Quarterly report {i}", FromName = "Alice Smith", FromAddress = "alice@example.com",
                     ToLine = "Bob Jones <bob@example.com>; carol@example.com", SentUtc = new DateTime(2024, 3, i, 9, 30, 0, DateTimeKind.Utc),
                     BodyTextPath = _temp.File($"body{i}.txt", $"Body text {i}\nFrom the desk of Alice"), BodyHtmlPath = _temp.File($"body{i}.html", $"<p>Body html {i}</p>"),
-                    ItemClass = i == 2 ? "IPM.Note.SMIME.MultipartSigned" : "IPM.Note", Category = "Mail", FolderPath = "Inbox", SizeBytes = 1000 + i, HasAttachments = true, AttachmentCount = 1
+                    InternetMessageId = i == 1 ? "<m1@example.com>" : null, ItemClass = i == 2 ? "IPM.Note.SMIME.MultipartSigned" : "IPM.Note", Category = "Mail", FolderPath = "Inbox", SizeBytes = 1000 + i, HasAttachments = true, AttachmentCount = 1
                 });
                 _attachments.Add(new AttachmentRecord { MessageId = i, FileName = $"notes{i}.txt", Extension = ".txt", CachePath = _temp.File($"att{i}.bin", $"attachment {i}") });
             }
@@ -168,6 +168,7 @@ namespace PstViewer.Tests.Export
         private static void AssertMime(MimeMessage mime, int n)
         {
             Assert.Equal($"Quarterly report {n}", mime.Subject);
+            Assert.Equal(n == 1 ? "m1@example.com" : null, mime.MessageId);
             Assert.Equal("alice@example.com", mime.From.Mailboxes.Single().Address);
             Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, mime.To.Mailboxes.Select(m => m.Address));
             Assert.Contains($"Body text {n}", mime.TextBody);

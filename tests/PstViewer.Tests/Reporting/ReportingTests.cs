@@ -21,11 +21,13 @@ namespace PstViewer.Tests.Reporting
         public void CaseReport_AsPdf_IsAPdfInTheExportFolder_WithMatchingHash()
         {
             using var index = new IndexedCase();
+            var data = ReportData(index);
+            data.SelectedMessages[0].Subject = NonLatinSubject;
 
-            var result = _reports.GeneratePdf(Path.Combine(index.Temp.Path, "report.pdf"), ReportData(index));
+            var result = _reports.GeneratePdf(Path.Combine(index.Temp.Path, "report.pdf"), data);
 
             Assert.Equal(Path.Combine(index.Temp.Path, "PST Viewer Pro", "report.pdf"), result.OutputPath);
-            Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(result.OutputPath), 0, 4));
+            Assert.Contains(NonLatinSubject.Replace(" ", ""), PdfText(result.OutputPath));
             AssertHash(result.OutputPath, result.Sha256);
         }
 
@@ -76,12 +78,15 @@ namespace PstViewer.Tests.Reporting
                 PdfOptions = new ExportPdfOptions { IncludeCoverPage = true, EnableBatesStamping = true }
             };
 
-            var result = await new ComprehensiveExportService().ExecuteExportAsync(request, index.Repository.GetMessages(),
+            var messages = index.Repository.GetMessages();
+            messages[0].Subject = NonLatinSubject;
+
+            var result = await new ComprehensiveExportService().ExecuteExportAsync(request, messages,
                 index.Repository.GetAttachments(), index.Case, new SyncProgress(p => progress.Add(p.CurrentIndex)), CancellationToken.None);
 
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Equal(Path.Combine(CasePaths.Exports(index.Case.RootPath), "Mail.PDF"), result.PrimaryOutputPath);
-            Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(result.PrimaryOutputPath), 0, 4));
+            Assert.Contains(NonLatinSubject.Replace(" ", ""), PdfText(result.PrimaryOutputPath));
             AssertHash(result.PrimaryOutputPath, result.Sha256);
             Assert.Equal(new[] { 1, 2 }, progress);
         }
@@ -103,6 +108,15 @@ namespace PstViewer.Tests.Reporting
                 SelectedMessages = repository.GetMessages(), Attachments = repository.GetAttachments(), Participants = repository.GetParticipants(),
                 Timeline = repository.GetTimeline(), AuditEvents = repository.GetAuditEvents(), SearchDescription = "All messages", GeneratedUtc = DateTime.UtcNow
             };
+        }
+
+        private const string NonLatinSubject = "Grüße ☕ Привет";
+
+        /// <summary>The page text as PdfPig reads it; PDF pages place words apart and carry no spaces.</summary>
+        private static string PdfText(string path)
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+            return string.Join("\n", pdf.GetPages().Select(p => p.Text));
         }
 
         private static void AssertHash(string path, string sha256) =>

@@ -127,10 +127,11 @@ namespace PstViewer.Tests.Workspace
             _workspace.RecordFileExport("PST_SPLIT_CREATED", "SplitPst", split.Files[0].Path);
 
             var audit = _workspace.GetAuditEvents();
-            Assert.Equal(new[] { "PST_SPLIT_CREATED", "PST_SPLIT_COMPLETED", "PST_SPLIT_STARTED", "CSV_REPORT_EXPORTED", "HTML_REPORT_EXPORTED", "PDF_REPORT_EXPORTED" },
-                audit.Take(6).Select(e => e.EventCode));
+            Assert.Equal(new[] { "PST_SPLIT_CREATED", "PST_SPLIT_COMPLETED", "PST_SPLIT_STARTED", "EXPORT_COMPLETED", "CSV_REPORT_EXPORTED", "HTML_REPORT_EXPORTED", "PDF_REPORT_EXPORTED" },
+                audit.Take(7).Select(e => e.EventCode));
             Assert.Contains(new CaseFileStore().ComputeSha256(split.Files[0].Path), audit[0].Details);
-            Assert.Contains(pdf.Sha256, audit[5].Details);
+            Assert.Equal($"Eml: 1 item(s) to {eml.PrimaryOutputPath}; SHA-256 {eml.Sha256}", audit[3].Details);
+            Assert.Contains(pdf.Sha256, audit[6].Details);
             // Each record of the index carries the hash chain the audit file gave it.
             Assert.Equal(audit[1].RecordHash, audit[0].PreviousRecordHash);
         }

@@ -28,15 +28,16 @@ namespace PstViewer.Tests.Workspace
         }
 
         [Fact]
-        public async Task StopsOnCancel()
+        public async Task StopsOnCancelAndReturnsWhatItFound()
         {
             using var temp = new TempFolder();
-            for (var i = 0; i < 3; i++) Directory.CreateDirectory(Path.Combine(temp.Path, "d" + i));
+            File.WriteAllText(Path.Combine(temp.Path, "a.pst"), "");
+            for (var i = 0; i < 3; i++) File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(temp.Path, "d" + i)).FullName, "b.pst"), "");
             using var cts = new CancellationTokenSource();
-            // The first progress report cancels, so the walk must stop before the next folder.
+            // The first progress report cancels, so the walk finishes the root folder and stops before the next one.
             var progress = new CancelOnReport(cts);
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                new DriveScanService().ScanDrivesAsync(new[] { temp.Path }, false, progress, cts.Token));
+            var found = await new DriveScanService().ScanDrivesAsync(new[] { temp.Path }, false, progress, cts.Token);
+            Assert.Equal("a.pst", Assert.Single(found).FileName);
             Assert.Equal(1, progress.Reports);
         }
     
