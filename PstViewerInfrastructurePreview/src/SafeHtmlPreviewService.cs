@@ -11,7 +11,8 @@ namespace PstViewer.Infrastructure.Preview
 {
     /// <summary>
     /// Renders a message as plain text blocks: a few header lines, then the cached HTML body with all
-    /// markup removed (so nothing runs, navigates or loads from the network), else the text body.
+    /// markup removed (so nothing runs, navigates or loads from the network), else the record's text
+    /// body, else its cached text file.
     /// Files are read afresh on every call; a missing or unreadable file falls back, never throws.
     /// </summary>
     public sealed class SafeHtmlPreviewService : IHtmlPreviewService
@@ -44,7 +45,8 @@ namespace PstViewer.Infrastructure.Preview
 
             string? html = ReadFile(message.BodyHtmlPath);
             string? body = html != null ? HtmlToText(html) : null;
-            if (string.IsNullOrWhiteSpace(body)) body = ReadFile(message.BodyTextPath) ?? message.BodyText;
+            // The record's text comes before its cached file, so text a caller put there (a decrypted body) is shown.
+            if (string.IsNullOrWhiteSpace(body)) body = string.IsNullOrWhiteSpace(message.BodyText) ? ReadFile(message.BodyTextPath) : message.BodyText;
             foreach (var block in Paragraphs.Split(Normalise(body ?? string.Empty)))
             {
                 if (block.Trim().Length > 0) document.Blocks.Add(new Paragraph(new Run(block.Trim('\n'))));

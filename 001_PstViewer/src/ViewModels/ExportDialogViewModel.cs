@@ -554,7 +554,8 @@ namespace PstViewer.ViewModels
                     PrimaryOutputPath = result.PrimaryOutputPath ?? OutputFolder,
                     OutputFolder = OutputFolder,
                     Duration = swTotal.Elapsed,
-                    GeneratedFiles = result.GeneratedFiles
+                    GeneratedFiles = result.GeneratedFiles,
+                    Sha256 = result.Sha256
                 };
                 if (!result.Success)
                 {

@@ -1777,9 +1777,9 @@ public sealed class MainViewModel : ViewModelBase
         AddMapiProp("0x1035", "PR_INTERNET_MESSAGE_ID", "String", msg.InternetMessageId);
         AddMapiProp("0x1042", "PR_IN_REPLY_TO_ID", "String", msg.InReplyTo);
         // The flags row is always shown because it always contains a read or unread token.
-        AddMapiProp("0x0E07", "PR_MESSAGE_FLAGS", "Integer", (msg.IsRead ? "MSGFLAG_READ " : "MSGFLAG_UNREAD ") + (msg.HasAttachments ? "MSGFLAG_HASATTACH" : ""));
+        AddMapiProp("0x0E07", "PR_MESSAGE_FLAGS", "Integer", (msg.WasReadInSource ? "MSGFLAG_READ " : "MSGFLAG_UNREAD ") + (msg.HasAttachments ? "MSGFLAG_HASATTACH" : ""));
         AddMapiProp("0x0E08", "PR_MESSAGE_SIZE", "Long", $"{msg.SizeBytes:N0} bytes");
-        AddMapiProp("0x0023", "PR_IMPORTANCE", "Integer", msg.Importance == 2 ? "High (2)" : msg.Importance == 1 ? "Low (1)" : "Normal (0)");
+        AddMapiProp("0x0017", "PR_IMPORTANCE", "Integer", msg.Importance == 2 ? "High (2)" : msg.Importance == 0 ? "Low (0)" : "Normal (1)");
         AddMapiProp("0x0036", "PR_SENSITIVITY", "Integer", msg.Sensitivity > 0 ? "Confidential" : "Normal (0)");
         AddMapiProp("0x0FFF", "PR_ENTRYID", "Binary", msg.EntryId);
         AddMapiProp("0x007D", "PR_TRANSPORT_MESSAGE_HEADERS", "String", $"Headers ({msg.Headers?.Length ?? 0:N0} characters)");
@@ -1869,9 +1869,9 @@ public sealed class MainViewModel : ViewModelBase
         
         // Encryption checks run before signature checks. A message that is both encrypted and
         // signed is therefore shown as encrypted.
-        if (itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 || mime.IndexOf("pkcs7-mime", StringComparison.OrdinalIgnoreCase) >= 0 || headers.IndexOf("smime.p7m", StringComparison.OrdinalIgnoreCase) >= 0)
+        if ((itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 && itemClass.IndexOf("MultipartSigned", StringComparison.OrdinalIgnoreCase) < 0) || mime.IndexOf("pkcs7-mime", StringComparison.OrdinalIgnoreCase) >= 0 || headers.IndexOf("smime.p7m", StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            info.IsEncrypted = true;
+            info.IsEncrypted = info.IsSmimeEncrypted = true;
             info.SecurityType = "S/MIME (PKCS #7 Encrypted)";
             info.BadgeText = "🔒 S/MIME Encrypted";
             info.BadgeBrushKey = "Brush.Brand.Teal";
@@ -1882,7 +1882,7 @@ public sealed class MainViewModel : ViewModelBase
         }
         else if (body.IndexOf("-----BEGIN PGP MESSAGE-----", StringComparison.OrdinalIgnoreCase) >= 0 || headers.IndexOf("application/pgp", StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            info.IsEncrypted = true;
+            info.IsEncrypted = info.IsOpenPgpEncrypted = true;
             info.SecurityType = "OpenPGP Encrypted";
             info.BadgeText = "🔐 OpenPGP Encrypted";
             info.BadgeBrushKey = "Brush.Brand.Teal";
@@ -1891,7 +1891,7 @@ public sealed class MainViewModel : ViewModelBase
         }
         else if (body.IndexOf("-----BEGIN PGP SIGNED MESSAGE-----", StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            info.IsSigned = true;
+            info.IsSigned = info.IsOpenPgpSigned = true;
             info.SecurityType = "OpenPGP Clearsigned";
             info.BadgeText = "🔏 OpenPGP Signed";
             info.BadgeBrushKey = "Brush.Success";
@@ -1899,7 +1899,7 @@ public sealed class MainViewModel : ViewModelBase
         }
         else if (itemClass.IndexOf("MultipartSigned", StringComparison.OrdinalIgnoreCase) >= 0 || mime.IndexOf("pkcs7-signature", StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            info.IsSigned = true;
+            info.IsSigned = info.IsSmimeSigned = true;
             info.SecurityType = "Digitally Signed";
             info.BadgeText = "🔏 Digitally Signed";
             info.BadgeBrushKey = "Brush.Success";

@@ -310,7 +310,8 @@ namespace PstViewer.Services
 
                 if (defaultBtn != null && defaultBtn.IsEnabled)
                 {
-                    defaultBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    // Invoked as a click is, so the button's Command runs as well as its Click handlers.
+                    (new System.Windows.Automation.Peers.ButtonAutomationPeer(defaultBtn).GetPattern(System.Windows.Automation.Peers.PatternInterface.Invoke) as System.Windows.Automation.Provider.IInvokeProvider)?.Invoke();
                     e.Handled = true;
                 }
                 else

@@ -1061,9 +1061,9 @@ namespace PstViewer.ViewModels
             AddMapiProp("0x1035", "PR_INTERNET_MESSAGE_ID", "String", msg.InternetMessageId);
             AddMapiProp("0x1042", "PR_IN_REPLY_TO_ID", "String", msg.InReplyTo);
             // Shows flag names as text rather than the numeric value held in the property.
-            AddMapiProp("0x0E07", "PR_MESSAGE_FLAGS", "Integer", (msg.IsRead ? "MSGFLAG_READ " : "MSGFLAG_UNREAD ") + (msg.HasAttachments ? "MSGFLAG_HASATTACH" : ""));
+            AddMapiProp("0x0E07", "PR_MESSAGE_FLAGS", "Integer", (msg.WasReadInSource ? "MSGFLAG_READ " : "MSGFLAG_UNREAD ") + (msg.HasAttachments ? "MSGFLAG_HASATTACH" : ""));
             AddMapiProp("0x0E08", "PR_MESSAGE_SIZE", "Long", string.Format("{0:N0} bytes", msg.SizeBytes));
-            AddMapiProp("0x0023", "PR_IMPORTANCE", "Integer", msg.Importance == 2 ? "High (2)" : (msg.Importance == 1 ? "Low (1)" : "Normal (0)"));
+            AddMapiProp("0x0017", "PR_IMPORTANCE", "Integer", msg.Importance == 2 ? "High (2)" : msg.Importance == 0 ? "Low (0)" : "Normal (1)");
             AddMapiProp("0x0036", "PR_SENSITIVITY", "Integer", msg.Sensitivity > 0 ? "Confidential" : "Normal (0)");
             AddMapiProp("0x0FFF", "PR_ENTRYID", "Binary", msg.EntryId);
             AddMapiProp("0x007D", "PR_TRANSPORT_MESSAGE_HEADERS", "String", string.Format("Headers ({0:N0} characters)", msg.Headers?.Length ?? 0));

@@ -294,6 +294,8 @@ namespace PstViewer.ViewModels
             // to Explorer.
             if (string.IsNullOrWhiteSpace(section)) section = "Explorer";
             CurrentNavSection = section;
+            // The shell's sections sit on the main window's second tab, which is brought forward.
+            Viewer.SelectedSectionIndex = 1;
         }
 
         public async Task OpenPstAndProcessAsync()
@@ -413,8 +415,10 @@ namespace PstViewer.ViewModels
         {
             if (SelectedPstFiles.Count == 0) return;
 
-            // Snapshot the queue so later changes to it during the awaits do not affect this run.
+            // The run takes the queue and empties it, so later changes to it during the awaits do
+            // not affect this run and a later open starts from the files it adds.
             var paths = SelectedPstFiles.ToList();
+            SelectedPstFiles.Clear();
             string firstPath = paths.First();
             string caseName = Path.GetFileNameWithoutExtension(firstPath);
             var request = new NewCaseRequest
