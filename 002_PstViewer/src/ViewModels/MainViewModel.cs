@@ -1130,7 +1130,7 @@ namespace PstViewer.ViewModels
 
             // Checks run in order, so a message that matches both an encryption test and a
             // signature test is reported as encrypted.
-            if (itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            if ((itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 && itemClass.IndexOf("MultipartSigned", StringComparison.OrdinalIgnoreCase) < 0) ||
                 mime.IndexOf("pkcs7-mime", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 header.IndexOf("smime.p7m", StringComparison.OrdinalIgnoreCase) >= 0)
             {
