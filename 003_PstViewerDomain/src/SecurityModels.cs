@@ -178,9 +178,10 @@ namespace PstViewer.Domain
             if (string.IsNullOrWhiteSpace(destination))
                 destination = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
-            // Trailing separators are trimmed first so DirectoryInfo.Name returns the last folder
-            // rather than an empty name; GetFullPath throws on invalid paths.
-            destination = Path.GetFullPath(destination.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            // A trailing separator beyond the root is trimmed so DirectoryInfo.Name returns the last
+            // folder rather than an empty name; a drive or file system root keeps its separator.
+            // GetFullPath throws on invalid paths.
+            destination = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destination.Trim()));
             var dirInfo = new DirectoryInfo(destination);
 
             if (IsExportParentFolder(dirInfo.Name))

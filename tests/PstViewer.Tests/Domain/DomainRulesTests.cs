@@ -47,6 +47,7 @@ namespace PstViewer.Tests.Domain
         [InlineData("cases/pst viewer pro/", "cases/pst viewer pro")]
         [InlineData("cases/Exports", "cases/PST Viewer Pro")]
         [InlineData("cases/PST Viewer Pro/Reports", "cases/PST Viewer Pro")]
+        [InlineData("/", "/PST Viewer Pro")]
         public void BindExportFolder_EndsInTheContainerFolder_SteppingOverLegacyNames(string destination, string expected)
         {
             var root = Path.GetTempPath();

@@ -87,6 +87,7 @@ namespace PstViewer.Tests.Reporting
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Equal(Path.Combine(CasePaths.Exports(index.Case.RootPath), "Mail.PDF"), result.PrimaryOutputPath);
             Assert.Contains(NonLatinSubject.Replace(" ", ""), PdfText(result.PrimaryOutputPath));
+            Assert.Contains("BatesStamp:PST-000002", PdfText(result.PrimaryOutputPath));
             AssertHash(result.PrimaryOutputPath, result.Sha256);
             Assert.Equal(new[] { 1, 2 }, progress);
         }
