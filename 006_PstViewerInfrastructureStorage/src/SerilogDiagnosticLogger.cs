@@ -61,9 +61,9 @@ namespace PstViewer.Infrastructure.Storage
         }
 
         /// <summary>
-        /// Deletes all rolled global log files and starts a fresh one. Any failure is swallowed,
-        /// and if recreating the logger fails, _globalLogger is left null, so later global writes
-        /// are silently dropped.
+        /// Deletes all rolled global log files and starts a fresh one, also when a file can't be
+        /// deleted. Any failure is swallowed, and if recreating the logger fails, _globalLogger is
+        /// left null, so later global writes are silently dropped.
         /// </summary>
         public void ClearStartupDiagnostics()
         {
@@ -73,13 +73,19 @@ namespace PstViewer.Infrastructure.Storage
                 {
                     _globalLogger?.Dispose();
                     _globalLogger = null;
-                    if (Directory.Exists(DiagnosticLogPaths.GlobalFolder))
+                    try
                     {
-                        foreach (var file in Directory.EnumerateFiles(DiagnosticLogPaths.GlobalFolder,
-                            DiagnosticLogPaths.GlobalSearchPattern))
-                            File.Delete(file);
+                        if (Directory.Exists(DiagnosticLogPaths.GlobalFolder))
+                        {
+                            foreach (var file in Directory.EnumerateFiles(DiagnosticLogPaths.GlobalFolder,
+                                DiagnosticLogPaths.GlobalSearchPattern))
+                                File.Delete(file);
+                        }
                     }
-                    _globalLogger = CreateLogger(DiagnosticLogPaths.GlobalFilePath, false);
+                    finally
+                    {
+                        _globalLogger = CreateLogger(DiagnosticLogPaths.GlobalFilePath, false);
+                    }
                 }
             }
             catch
@@ -167,11 +173,11 @@ namespace PstViewer.Infrastructure.Storage
         private static Logger CreateLogger(string path, bool shared)
         {
             // Files roll daily and also at 10 MB, and the 14 newest files are kept. Timestamps
-            // carry a "UTC" label but use the event's own offset.
+            // are written in UTC, as their label says.
             return new LoggerConfiguration()
                 .MinimumLevel.Information()
                 .WriteTo.File(path, LogEventLevel.Verbose,
-                    "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} UTC | {Message:lj}{NewLine}",
+                    "{UtcTimestamp:yyyy-MM-dd HH:mm:ss.fff} UTC | {Message:lj}{NewLine}",
                     null, 10485760, null, false, shared, null, RollingInterval.Day, true, 14, new UTF8Encoding(false))
                 .CreateLogger();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using PstViewer.Infrastructure.Storage;
@@ -64,6 +65,28 @@ namespace PstViewer.Tests.Storage
 
             Assert.False(File.Exists(old));
             Assert.Contains("APP_STARTED", ReadLog(logger.DiagnosticLogFolder, "PstViewer-Diagnostics-*.log"));
+        }
+
+        [Fact]
+        public void RowTimestamps_AreUtc_OnAMachineInAnotherZone()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (var logger = new SerilogDiagnosticLogger())
+                    logger.Info("APP_STARTED", "Start", "zone");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+
+            var row = ReadLog(Path.Combine(_temp.Path, "SelnoTo", "PstViewer", "Logs"), "PstViewer-Diagnostics-*.log");
+            var written = DateTime.ParseExact(row.Substring(0, 23), "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+            Assert.InRange(DateTime.UtcNow - written, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
 
         private static string ReadLog(string folder, string pattern)
