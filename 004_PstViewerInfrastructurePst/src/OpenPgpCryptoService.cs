@@ -159,10 +159,11 @@ namespace PstViewer.Infrastructure.Pst
                             // Unescape dash-escaped lines (RFC 4880 section 7.1): lines starting with "- " are texts that start with "-"
                             if (line.StartsWith("- ", StringComparison.Ordinal))
                             {
-                                // Only the "- " prefix is removed; other lines are hashed as they
-                                // stand, including any trailing whitespace.
                                 line = line.Substring(2);
                             }
+                            // Trailing spaces and tabs are not part of the signed text (RFC 4880
+                            // section 7.1), so they are removed before hashing.
+                            line = line.TrimEnd(' ', '\t');
 
                             // Lines are hashed as UTF-8 bytes, so non-ASCII text must match the
                             // signer's UTF-8 encoding.
@@ -270,9 +271,9 @@ namespace PstViewer.Infrastructure.Pst
                         // Extract key IDs
                         foreach (PgpEncryptedData encryptedData in encryptedDataList.GetEncryptedDataObjects())
                         {
-                            // Each entry is cast to public-key encrypted data; a passphrase-only
-                            // entry throws here and is reported by the outer catch.
-                            var recipientData = (PgpPublicKeyEncryptedData)encryptedData;
+                            // Only public-key entries name a recipient key; passphrase entries are
+                            // skipped here and below.
+                            if (encryptedData is not PgpPublicKeyEncryptedData recipientData) continue;
                             output.RecipientKeyIds.Add(String.Format("0x{0:X16}", recipientData.KeyId));
                         }
 
@@ -287,7 +288,7 @@ namespace PstViewer.Infrastructure.Pst
                         // keyring is used.
                         foreach (PgpEncryptedData encryptedData in encryptedDataList.GetEncryptedDataObjects())
                         {
-                            var pubKeyEnc = (PgpPublicKeyEncryptedData)encryptedData;
+                            if (encryptedData is not PgpPublicKeyEncryptedData pubKeyEnc) continue;
                             var secretKey = secretKeyBundle.GetSecretKey(pubKeyEnc.KeyId);
                             
                             if (secretKey != null)
@@ -342,6 +343,7 @@ namespace PstViewer.Infrastructure.Pst
                                     using (var plainInput = literalData.GetInputStream())
                                     {
                                         Org.BouncyCastle.Utilities.IO.Streams.PipeAll(plainInput, literalMemory);
+                                        if (!IntegrityHolds(publicKeyEncryptedData, output)) return output;
                                         var decryptedBytes = literalMemory.ToArray();
                                         var decryptedText = Encoding.UTF8.GetString(decryptedBytes);
 
@@ -374,7 +376,7 @@ namespace PstViewer.Infrastructure.Pst
                                         using (var plainInput = literal.GetInputStream())
                                         {
                                             Org.BouncyCastle.Utilities.IO.Streams.PipeAll(plainInput, literalMemory);
-                                            
+                                            if (!IntegrityHolds(publicKeyEncryptedData, output)) return output;
                                             output.DecryptedText = Encoding.UTF8.GetString(literalMemory.ToArray());
                                             output.Success = true;
                                             return output;
@@ -396,6 +398,18 @@ namespace PstViewer.Infrastructure.Pst
                 output.ErrorMessage = "OpenPGP decryption failed: " + ex.Message;
                 return output;
             }
+        }
+
+        /// <summary>
+        /// Checks the modification detection code of integrity-protected data once its plaintext
+        /// has been read; a mismatch means the ciphertext was altered and fails the decryption.
+        /// </summary>
+        private static Boolean IntegrityHolds(PgpPublicKeyEncryptedData data, DecryptionResult output)
+        {
+            if (!data.IsIntegrityProtected() || data.Verify())
+                return true;
+            output.ErrorMessage = "OpenPGP decryption failed: the integrity check failed, the message has been modified.";
+            return false;
         }
     }
 }

@@ -115,18 +115,21 @@ namespace PstViewer.Tests.Pst
             return (header ?? "") + Encoding.ASCII.GetString(buffer.ToArray());
         }
 
+        /// <summary>Signs as RFC 4880 section 7 says: trailing whitespace is not hashed, lines that begin with '-' are dash-escaped.</summary>
         private static string ClearSign(string text)
         {
+            var lines = text.Split('\n');
             var signer = new PgpSignatureGenerator(PublicKeyAlgorithmTag.RsaGeneral, HashAlgorithmTag.Sha256);
             signer.InitSign(PgpSignature.CanonicalTextDocument, Key.Value.GetSecretKey().ExtractPrivateKey(Passphrase.ToCharArray()));
-            signer.Update(Encoding.UTF8.GetBytes(text.Replace("\n", "\r\n")));
-            return Armor(s => signer.Generate().Encode(s), "-----BEGIN PGP SIGNED MESSAGE-----\r\nHash: SHA256\r\n\r\n" + text.Replace("\n", "\r\n") + "\r\n");
+            signer.Update(Encoding.UTF8.GetBytes(string.Join("\r\n", lines.Select(l => l.TrimEnd(' ', '\t')))));
+            return Armor(s => signer.Generate().Encode(s), "-----BEGIN PGP SIGNED MESSAGE-----\r\nHash: SHA256\r\n\r\n"
+                + string.Join("\r\n", lines.Select(l => l.StartsWith('-') ? "- " + l : l)) + "\r\n");
         }
 
         [Fact]
         public void Verifies_a_clear_signed_text_with_the_public_key()
         {
-            var result = OpenPgpCryptoService.VerifyInlineSignature(ClearSign("Hello\nWorld"), PublicRing(Key.Value));
+            var result = OpenPgpCryptoService.VerifyInlineSignature(ClearSign("Hello\nWorld\n-- \nAlice"), PublicRing(Key.Value));
 
             Assert.True(SignatureVerificationStatus.Valid == result.Status, result.StatusMessage);
             Assert.True(result.IsValid);
@@ -146,19 +149,25 @@ namespace PstViewer.Tests.Pst
             Assert.Equal(SignatureVerificationStatus.NotSigned, OpenPgpCryptoService.VerifyInlineSignature("just text").Status);
         }
 
+        private static string Encrypt(string text, Action<byte[]> alter = null)
+        {
+            PgpPublicKey encryptionKey = Key.Value.GetSecretKeys().Cast<PgpSecretKey>().Last().PublicKey;
+            var binary = new MemoryStream();
+            var encrypted = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, true, new SecureRandom());
+            encrypted.AddMethod(encryptionKey);
+            byte[] plain = Encoding.UTF8.GetBytes(text);
+            using (Stream cipher = encrypted.Open(binary, new byte[4096]))
+            using (Stream literal = new PgpLiteralDataGenerator().Open(cipher, PgpLiteralData.Binary, "msg.txt", plain.Length, DateTime.UtcNow))
+                literal.Write(plain, 0, plain.Length);
+            byte[] bytes = binary.ToArray();
+            alter?.Invoke(bytes);
+            return Armor(s => s.Write(bytes, 0, bytes.Length));
+        }
+
         [Fact]
         public void Decrypts_an_armored_message_with_the_secret_key_and_passphrase()
         {
-            PgpPublicKey encryptionKey = Key.Value.GetSecretKeys().Cast<PgpSecretKey>().Last().PublicKey;
-            string armored = Armor(s =>
-            {
-                var encrypted = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, true, new SecureRandom());
-                encrypted.AddMethod(encryptionKey);
-                byte[] plain = Encoding.UTF8.GetBytes("Meet at noon.");
-                using Stream cipher = encrypted.Open(s, new byte[4096]);
-                using Stream literal = new PgpLiteralDataGenerator().Open(cipher, PgpLiteralData.Binary, "msg.txt", plain.Length, DateTime.UtcNow);
-                literal.Write(plain, 0, plain.Length);
-            });
+            string armored = Encrypt("Meet at noon.");
 
             var result = OpenPgpCryptoService.DecryptArmored(armored, new MemoryStream(Key.Value.GetEncoded()), Passphrase);
             Assert.True(result.Success, result.ErrorMessage);
@@ -167,6 +176,12 @@ namespace PstViewer.Tests.Pst
             var wrong = OpenPgpCryptoService.DecryptArmored(armored, new MemoryStream(Key.Value.GetEncoded()), "wrong");
             Assert.False(wrong.Success);
             Assert.StartsWith("Failed to unlock private key", wrong.ErrorMessage);
+
+            // A byte changed inside the literal data, 100 bytes before the end (the last 22 are the MDC).
+            var tampered = OpenPgpCryptoService.DecryptArmored(Encrypt(new string('x', 200), b => b[b.Length - 100] ^= 1),
+                new MemoryStream(Key.Value.GetEncoded()), Passphrase);
+            Assert.False(tampered.Success);
+            Assert.Contains("integrity check failed", tampered.ErrorMessage);
         }
     }
 }
