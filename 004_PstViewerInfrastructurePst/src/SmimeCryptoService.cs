@@ -68,7 +68,7 @@ namespace PstViewer.Infrastructure.Pst
                     result.SignerName = cert.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
                     // When the certificate has no email name, the address is taken from an E,
                     // EMAIL or emailAddress part of the subject.
-                    result.SignerEmail = cert.GetNameInfo(X509NameType.EmailName, forIssuer: false) ?? ExtractEmailFromSubject(cert.Subject);
+                    result.SignerEmail = cert.GetNameInfo(X509NameType.EmailName, forIssuer: false) is { Length: > 0 } email ? email : ExtractEmailFromSubject(cert.Subject);
                     result.Issuer = cert.IssuerName.Name;
                     result.CertificateThumbprint = cert.Thumbprint;
                     result.CertificateSummary = $"Issued to: {result.SignerName} ({result.SignerEmail ?? "No email"}), Issuer: {cert.Issuer}, " +
@@ -371,8 +371,9 @@ namespace PstViewer.Infrastructure.Pst
                 }
 
                 // A blank line at position zero means no headers, so the text falls through to the
-                // plain fallback.
-                if (headerEndIdx > 0)
+                // plain fallback, as does text whose lines before the blank line are not all header
+                // fields (or their folded continuations), such as plain paragraphs.
+                if (headerEndIdx > 0 && Regex.IsMatch(text.Substring(0, headerEndIdx), @"^[!-9;-~]+:[^\n]*(\n([!-9;-~]+:|[ \t])[^\n]*)*$"))
                 {
                     string headersStr = text.Substring(0, headerEndIdx);
                     string bodyStr = text.Substring(headerEndIdx + bodyOffset);

@@ -77,6 +77,10 @@ namespace PstViewer.Tests.Pst
             Assert.Equal("Meet at noon.", result.DecryptedText);
             Assert.Single(result.RecipientKeyIds);
 
+            var paragraphs = new EnvelopedCms(new ContentInfo(Encoding.UTF8.GetBytes("Hello Bob,\r\n\r\nMeet at noon.")));
+            paragraphs.Encrypt(new CmsRecipient(cert));
+            Assert.Equal("Hello Bob,\r\n\r\nMeet at noon.", SmimeCryptoService.DecryptEnveloped(paragraphs.Encode(), cert).DecryptedText);
+
             using var publicOnly = X509CertificateLoader.LoadCertificate(cert.Export(X509ContentType.Cert));
             var refused = SmimeCryptoService.DecryptEnveloped(envelope.Encode(), publicOnly);
             Assert.False(refused.Success);
