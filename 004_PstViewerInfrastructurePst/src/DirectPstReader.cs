@@ -150,8 +150,8 @@ namespace PstViewer.Infrastructure.Pst
             state.WaitForResume(token);
             token.ThrowIfCancellationRequested();
             string name = Clean(folder.DisplayName, "(No name)");
-            // System folders and their whole subtree are skipped, including any folder whose path
-            // merely contains "Finder".
+            // System folders and their whole subtree are skipped: a folder below a "Finder" folder
+            // is skipped by its path.
             if (IsSystemFolder(name, folder.Path))
                 return;
 
@@ -647,6 +647,8 @@ namespace PstViewer.Infrastructure.Pst
                 return "Notes";
             if (value.StartsWith("IPM.Activity", StringComparison.OrdinalIgnoreCase))
                 return "Journal";
+            if (value.StartsWith("IPM.Note", StringComparison.OrdinalIgnoreCase))
+                return "Email";
             return string.IsNullOrWhiteSpace(fallback) ? "Email" : fallback;
         }
 
@@ -673,7 +675,7 @@ namespace PstViewer.Infrastructure.Pst
         {
             string n = (name ?? "").Trim().ToLowerInvariant();
             return n == "search root" || n == "finder" || n == "recoverable items" ||
-                   (path ?? "").IndexOf("Finder", StringComparison.OrdinalIgnoreCase) >= 0;
+                   (path ?? "").Split('\\').Any(segment => segment.Trim().Equals("Finder", StringComparison.OrdinalIgnoreCase));
         }
 
         private static string FormatRecipients(
@@ -888,10 +890,10 @@ namespace PstViewer.Infrastructure.Pst
                 return;
             }
 
-            // The fallback line is split on commas too, so a display name like "Smith, John"
-            // yields two entries.
+            // The fallback line is split on semicolons only, so a display name like "Smith, John"
+            // stays one entry.
             foreach (string value in (fallbackLine ?? string.Empty)
-                .Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string display = value.Trim();
                 target.Add(new RecipientDto

@@ -22,12 +22,12 @@ namespace PstViewer.Infrastructure.Pst
         public static string ExtractPropertiesJson(XstMessage msg, string category, string itemClass, string bodyText)
         {
             if (msg == null) return null;
-            // A missing property collection becomes an empty list, so every lookup below falls
-            // through to its default or message-field fallback instead of throwing.
-            var props = msg.Properties?.Items?.ToList() ?? new List<XstProperty>();
 
             try
             {
+                // A missing property collection becomes an empty list, so every lookup below falls
+                // through to its default or message-field fallback instead of throwing.
+                var props = msg.Properties?.Items?.ToList() ?? new List<XstProperty>();
                 switch (category)
                 {
                     case "Contacts":
@@ -267,9 +267,9 @@ namespace PstViewer.Infrastructure.Pst
                 _ => "Not Started"
             };
 
-            // The stored fraction is scaled to a percentage and truncated toward zero; for
-            // example, 0.755 gives 75. A missing value gives 0.
-            int percent = (int)(PropDouble(props, "PidLidPercentComplete", "0x8102", "PercentComplete") * 100);
+            // The stored fraction is scaled to a percentage and rounded to a whole percent; for
+            // example, 0.57 gives 57. A missing value gives 0.
+            int percent = (int)Math.Round(PropDouble(props, "PidLidPercentComplete", "0x8102", "PercentComplete") * 100);
             // A completed task with no stored percentage is shown as 100% so the progress bar
             // agrees with the status.
             if (percent == 0 && status == 2) percent = 100;

@@ -232,7 +232,7 @@ public sealed class PstSplitService : IPstSplitService
     {
         // The text body is cleared only when a body file path exists. BuildMessage then reads the
         // file, and without a file the inline text is still needed as the fallback.
-        if (!string.IsNullOrWhiteSpace(message.BodyTextPath) || !string.IsNullOrWhiteSpace(message.BodyHtmlPath)) message.BodyText = null;
+        if (!string.IsNullOrWhiteSpace(message.BodyTextPath)) message.BodyText = null;
         message.MimeContent = null;
         message.RtfContent = null;
     }

@@ -74,8 +74,8 @@ namespace PstViewer.Infrastructure.Pst
                 WorkingDirectory = Path.GetDirectoryName(_workerPath)
             };
             // Standard error is gathered so the text can be added to the exception when the worker
-            // stops without a result.
-            process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) errors.AppendLine(e.Data); };
+            // stops without a result. Its event thread and the read loop both append, under a lock.
+            process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lock (errors) errors.AppendLine(e.Data); };
 
             try
             {
@@ -99,7 +99,7 @@ namespace PstViewer.Infrastructure.Pst
                         if (line == null) break;
                         if (!WorkerProtocol.TryDeserializeMessage(line, out var message))
                         {
-                            errors.AppendLine(line);
+                            lock (errors) errors.AppendLine(line);
                             continue;
                         }
 

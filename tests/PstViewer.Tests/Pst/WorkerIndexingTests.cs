@@ -47,6 +47,13 @@ namespace PstViewer.Tests.Pst
             MessageDto lunch = messages.Single(m => m.Subject == "Team lunch");
             Assert.Contains("Pizza <b>at noon</b>", File.ReadAllText(lunch.BodyHtmlPath));
             Assert.Equal("Pizza at noon", lunch.BodyText.Trim());
+
+            // A folder whose name merely contains "finder" is indexed; a mail item in a "Tasks" folder stays an e-mail.
+            string more = SamplePst.Write(Path.Combine(temp.Path, "more.pst"),
+                ("Pathfinder", SamplePst.Message("Route", "Dan", "dan@example.com", SamplePst.QuarterlySent, "North.")),
+                ("Tasks", SamplePst.Message("Weekly mail", "Dan", "dan@example.com", SamplePst.QuarterlySent, "Status.")));
+            var (_, _, moreMessages) = await SamplePst.Index(SamplePst.Worker(), SamplePst.Request(more, Path.Combine(temp.Path, "case2")));
+            Assert.Equal(new[] { "Route Email", "Weekly mail Email" }, moreMessages.Select(m => m.Subject + " " + m.Category).OrderBy(s => s));
         }
 
         [Fact]
