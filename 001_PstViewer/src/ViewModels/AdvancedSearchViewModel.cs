@@ -260,6 +260,18 @@ public sealed class AdvancedSearchViewModel : ViewModelBase
                 var items = _workspace.SearchMessages(criteria);
                 if (token.IsCancellationRequested) return new List<MessageRecord>();
 
+                // The keyword must stand in one of the checked fields; with all five main fields checked
+                // the query's own match over every field stands.
+                if (!string.IsNullOrWhiteSpace(KeywordText) && !(SearchSubject && SearchFrom && SearchTo && SearchBody && SearchAttachments))
+                {
+                    var terms = KeywordText.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    bool Has(string value, string term) => (value ?? string.Empty).IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
+                    items = items.Where(m => terms.All(t =>
+                        (SearchSubject && Has(m.Subject, t)) || (SearchFrom && (Has(m.FromName, t) || Has(m.FromAddress, t))) ||
+                        (SearchTo && (Has(m.ToLine, t) || Has(m.CcLine, t) || Has(m.BccLine, t))) || (SearchBody && Has(m.BodyText, t)) ||
+                        (SearchHeaders && Has(m.Headers, t)) || (SearchAttachments && _workspace.GetAttachments(m.Id).Any(a => Has(a.FileName, t))))).ToList();
+                }
+
                 // Post-filter by security context if requested
                 if (SelectedSecurityFilter != "All")
                 {

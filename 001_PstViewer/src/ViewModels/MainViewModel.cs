@@ -399,7 +399,12 @@ public sealed class MainViewModel : ViewModelBase
                     }
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed load is recorded and named in the status bar, so an empty tab is explained.
+                _workspace.RecordFailure("CATEGORY_LOAD_FAILED", nameof(LoadCategorySection), ex);
+                System.Windows.Application.Current?.Dispatcher.Invoke(() => StatusText = category + " could not be loaded: " + ex.Message);
+            }
         });
     }
 
@@ -1283,6 +1288,12 @@ public sealed class MainViewModel : ViewModelBase
                 return;
             }
 
+            // The guided setup is the shell's "New case from PST files" flow.
+            if (System.Windows.Application.Current.MainWindow?.DataContext is WizardShellViewModel shell)
+            {
+                await shell.OpenPstAndProcessAsync();
+                return;
+            }
             StatusText = "Use Start Wizard to open a PST without manually creating a workspace.";
             return;
         }
@@ -1427,7 +1438,7 @@ public sealed class MainViewModel : ViewModelBase
             // failed or cancelled import does not carry into the next operation.
             _processingPauseGate.Set();
             IsProcessingPaused = false;
-            EndOperation();
+            EndOperation(cancellation);
             ProgressDetail = null;
             CommandManager.InvalidateRequerySuggested();
         }
@@ -1612,7 +1623,7 @@ public sealed class MainViewModel : ViewModelBase
         }
         finally
         {
-            EndOperation();
+            EndOperation(cancellationToken);
             CommandManager.InvalidateRequerySuggested();
         }
     }
@@ -1669,6 +1680,7 @@ public sealed class MainViewModel : ViewModelBase
             SelectedNotes = null;
             PreviewDocument = _preview.CreateDocument(null);
             SearchPreviewDocument = _preview.CreateDocument(null);
+            PopulatePreviewModes(null);
             RaisePropertyChanged(nameof(SelectedPlainText));
             RaisePropertyChanged(nameof(SelectedHeaders));
             RaisePreservedContentProperties();
@@ -2523,7 +2535,7 @@ public sealed class MainViewModel : ViewModelBase
             _processingPauseGate.Set();
             IsProcessingPaused = false;
             _isSplitOperation = false;
-            EndOperation();
+            EndOperation(cancellation);
             ProgressDetail = null;
             CommandManager.InvalidateRequerySuggested();
         }
@@ -3047,7 +3059,7 @@ public sealed class MainViewModel : ViewModelBase
         }
         finally
         {
-            EndOperation();
+            EndOperation(cancellation);
             CommandManager.InvalidateRequerySuggested();
         }
     }

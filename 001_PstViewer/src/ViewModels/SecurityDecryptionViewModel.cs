@@ -433,8 +433,10 @@ namespace PstViewer.ViewModels
                         }
 
                         // selectedCert may be null here, which happens when the store lookup finds
-                        // no match or no certificate was selected.
-                        result = SmimeCryptoService.DecryptEnveloped(envelopedData, selectedCert);
+                        // no match or no certificate was selected. The loaded certificate and its
+                        // private key are released once the attempt ends.
+                        using (selectedCert)
+                            result = SmimeCryptoService.DecryptEnveloped(envelopedData, selectedCert);
                     }
 
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -525,11 +527,23 @@ namespace PstViewer.ViewModels
         }
 
         /// <summary>
-        /// The body text is re-encoded as UTF-8 to serve as the signed content, and null is
-        /// returned when the body is blank.
+        /// The signed content of a multipart/signed message is its first part as it stands in the
+        /// MIME text: from after the first boundary line to the line break before the next one
+        /// (RFC 1847), with CRLF line endings. Without it the body text is re-encoded as UTF-8, and
+        /// null is returned when the body is blank.
         /// </summary>
         private byte[] ExtractDetachedContentBytes()
         {
+            var boundary = string.IsNullOrWhiteSpace(_message.MimeContent) ? Match.Empty
+                : Regex.Match(_message.MimeContent, @"(?is)multipart/signed.*?boundary=""?([^"";\r\n]+)");
+            if (boundary.Success)
+            {
+                string mime = _message.MimeContent.Replace("\r\n", "\n").Replace("\n", "\r\n");
+                string delimiter = "--" + boundary.Groups[1].Value.Trim() + "\r\n";
+                int start = mime.IndexOf(delimiter, StringComparison.Ordinal);
+                int end = start < 0 ? -1 : mime.IndexOf("\r\n" + delimiter.TrimEnd(), start + delimiter.Length, StringComparison.Ordinal);
+                if (end >= 0) return Encoding.UTF8.GetBytes(mime.Substring(start + delimiter.Length, end - start - delimiter.Length));
+            }
             if (!string.IsNullOrWhiteSpace(_message.BodyText))
             {
                 return Encoding.UTF8.GetBytes(_message.BodyText);

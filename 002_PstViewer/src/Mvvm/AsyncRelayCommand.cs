@@ -37,7 +37,6 @@ namespace PstViewer.Mvvm
                 await _executeAsync(parameter);
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
             finally
             {
                 _running = false;

@@ -28,8 +28,8 @@ namespace PstViewer.Mvvm
 
         public void Execute(object parameter)
         {
-            try { _execute(parameter); }
-            catch (Exception) { }
+            // A failure reaches the application's unhandled-exception handler, which logs and shows it.
+            _execute(parameter);
         }
     }
 }

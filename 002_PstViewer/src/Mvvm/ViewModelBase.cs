@@ -51,8 +51,13 @@ namespace PstViewer.Mvvm
             return _operationCancellation.Token;
         }
 
-        protected void EndOperation()
+        /// <summary>
+        /// Ends the operation that the token came from; an operation that a newer one has
+        /// replaced leaves the newer one busy and cancellable.
+        /// </summary>
+        protected void EndOperation(CancellationToken operation)
         {
+            if (_operationCancellation == null || _operationCancellation.Token != operation) return;
             IsBusy = false;
             _operationCancellation?.Dispose();
             _operationCancellation = null;
@@ -73,6 +78,7 @@ namespace PstViewer.Mvvm
         {
             CancelOperation();
             _operationCancellation?.Dispose();
+            _operationCancellation = null;
         }
     }
 }

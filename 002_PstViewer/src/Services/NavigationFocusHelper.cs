@@ -219,13 +219,15 @@ namespace PstViewer.Services
                 "yyyy-MM", "MM/yyyy", "MM-yyyy"
             };
 
+            // The user's culture is asked first, so its own order of day and month decides an
+            // ambiguous date such as 5/10/2024; the fixed formats take what it can't read.
+            if (DateTime.TryParse(text, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out result))
+                return true;
+
             if (DateTime.TryParseExact(text, formats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out result))
                 return true;
 
             if (DateTime.TryParseExact(text, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
-                return true;
-
-            if (DateTime.TryParse(text, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out result))
                 return true;
 
             if (DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))

@@ -689,6 +689,12 @@ namespace PstViewer.ViewModels
             if (!HasOpenCase)
             {
                 if (!_dialogs.Confirm("No workspace is open. Start the guided setup now?", "Open PST wizard")) { StatusText = "Add PST cancelled. Start the wizard or create a workspace first."; return; }
+                // The guided setup is the shell's "New case from PST files" flow.
+                if (System.Windows.Application.Current.MainWindow?.DataContext is WizardShellViewModel shell)
+                {
+                    await shell.OpenPstAndProcessAsync();
+                    return;
+                }
                 StatusText = "Use Start Wizard to open a PST without manually creating a workspace.";
                 return;
             }
@@ -775,7 +781,7 @@ namespace PstViewer.ViewModels
                 // blocked after cancellation or failure.
                 _processingPauseGate.Set();
                 IsProcessingPaused = false;
-                EndOperation();
+                EndOperation(cancellationToken);
                 ProgressDetail = null;
                 CommandManager.InvalidateRequerySuggested();
             }
@@ -916,7 +922,7 @@ namespace PstViewer.ViewModels
             }
             catch (OperationCanceledException) { StatusText = "Search cancelled."; }
             catch (Exception ex) { SetError(ex); _workspace.RecordFailure("SEARCH_FAILED", "SearchMessages", ex); _dialogs.ShowError(ex.Message, "Search failed"); }
-            finally { EndOperation(); CommandManager.InvalidateRequerySuggested(); }
+            finally { EndOperation(cancellationToken); CommandManager.InvalidateRequerySuggested(); }
         }
 
         private SearchCriteria BuildSearchCriteria() => new SearchCriteria
@@ -965,6 +971,7 @@ namespace PstViewer.ViewModels
                 SelectedNotes = null;
                 PreviewDocument = _preview.CreateDocument(null);
                 SearchPreviewDocument = _preview.CreateDocument(null);
+                PopulatePreviewModes(null);
                 RaisePropertyChanged(nameof(SelectedPlainText));
                 RaisePropertyChanged(nameof(SelectedHeaders));
                 RaisePreservedContentProperties();
@@ -1514,7 +1521,7 @@ namespace PstViewer.ViewModels
                 _processingPauseGate.Set();
                 IsProcessingPaused = false;
                 _isSplitOperation = false;
-                EndOperation();
+                EndOperation(cancellationToken);
                 ProgressDetail = null;
                 CommandManager.InvalidateRequerySuggested();
             }
@@ -1755,7 +1762,7 @@ namespace PstViewer.ViewModels
             }
             catch (OperationCanceledException) { StatusText = "Case loading cancelled."; }
             catch (Exception ex) { SetError(ex); _workspace.RecordFailure("CASE_DATA_LOAD_FAILED", "LoadCaseData", ex); _dialogs.ShowError(ex.Message, "Could not load case data"); }
-            finally { EndOperation(); CommandManager.InvalidateRequerySuggested(); }
+            finally { EndOperation(cancellationToken); CommandManager.InvalidateRequerySuggested(); }
         }
 
         private void BuildFolderTree(IReadOnlyList<PstSourceRecord> sources, IReadOnlyList<FolderRecord> folders)
