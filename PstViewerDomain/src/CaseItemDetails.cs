@@ -65,10 +65,10 @@ namespace PstViewer.Domain
         {
             get
             {
-                var f = !string.IsNullOrWhiteSpace(GivenName) ? GivenName.Trim()[0].ToString() : "";
-                var l = !string.IsNullOrWhiteSpace(Surname) ? Surname.Trim()[0].ToString() : "";
-                var init = (f + l).ToUpperInvariant();
-                if (string.IsNullOrWhiteSpace(init) && !string.IsNullOrWhiteSpace(FullName))
+                var first = !string.IsNullOrWhiteSpace(GivenName) ? GivenName.Trim()[0].ToString() : "";
+                var last = !string.IsNullOrWhiteSpace(Surname) ? Surname.Trim()[0].ToString() : "";
+                var initials = (first + last).ToUpperInvariant();
+                if (string.IsNullOrWhiteSpace(initials) && !string.IsNullOrWhiteSpace(FullName))
                 {
                     // Splits FullName on spaces only and uses the first and last words, so "Mary
                     // Ann Smith" gives "MS" and a single word gives one letter.
@@ -76,9 +76,9 @@ namespace PstViewer.Domain
                     if (parts.Length > 1) return (parts[0][0].ToString() + parts[parts.Length - 1][0].ToString()).ToUpperInvariant();
                     else if (parts.Length == 1 && parts[0].Length > 0) return parts[0][0].ToString().ToUpperInvariant();
                 }
-                // init can hold a single letter when only one of the two names is set; only a
+                // initials can hold a single letter when only one of the two names is set; only a
                 // blank result falls through to the glyph.
-                return string.IsNullOrWhiteSpace(init) ? "👤" : init;
+                return string.IsNullOrWhiteSpace(initials) ? "👤" : initials;
             }
         }
     }

@@ -11,14 +11,14 @@ namespace PstViewer.Domain
             if (bytes <= 0) return "0 B";
             string[] suffix = { "B", "KB", "MB", "GB", "TB" };
             int i = 0;
-            double dblBytes = bytes;
-            while (dblBytes >= 1024 && i < suffix.Length - 1)
+            double size = bytes;
+            while (size >= 1024 && i < suffix.Length - 1)
             {
-                dblBytes /= 1024;
+                size /= 1024;
                 i++;
             }
             // "0.##" drops trailing zeros, so exactly 1024 bytes shows as "1 KB".
-            return $"{dblBytes:0.##} {suffix[i]}";
+            return $"{size:0.##} {suffix[i]}";
         }
         public static string FormatBytes(long bytes) => Format(bytes);
     }
