@@ -166,7 +166,7 @@ namespace PstViewer.Domain
         /// Folder names that are stepped over so an export lands beside them, not inside them,
         /// under the parent folder.
         /// </summary>
-        private static readonly string[] LegacyBindings = { "Exports", "Reports", "PSTViewer Exports", "PSTViewer Reports", "SelnoTo PST Viewer" };
+        private static readonly string[] LegacyFolderNames = { "Exports", "Reports", "PSTViewer Exports", "PSTViewer Reports", "SelnoTo PST Viewer" };
 
         /// <summary>
         /// Ensures the result always ends in the "PST Viewer Pro" folder, adding it only when it is
@@ -187,7 +187,7 @@ namespace PstViewer.Domain
             if (IsExportParentFolder(dirInfo.Name))
                 return destination;
 
-            foreach (var legacy in LegacyBindings)
+            foreach (var legacy in LegacyFolderNames)
             {
                 if (string.Equals(dirInfo.Name, legacy, StringComparison.OrdinalIgnoreCase))
                 {
