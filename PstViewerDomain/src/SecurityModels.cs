@@ -224,8 +224,7 @@ namespace PstViewer.Domain
         /// </summary>
         private static bool IsExportParentFolder(string folderName)
         {
-            return string.Equals(folderName, ParentFolderName, StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(folderName, ParentFolderName, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(folderName, ParentFolderName, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
