@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 
 namespace PstViewer.Domain
 {
@@ -157,74 +156,5 @@ namespace PstViewer.Domain
         public string Sha256 { get; set; } = null!;
         public TimeSpan Duration { get; set; }
         public string ErrorMessage { get; set; } = null!;
-    }
-
-    public static class ExportPaths
-    {
-        public const string ParentFolderName = "PST Viewer Pro";
-        /// <summary>
-        /// Folder names that are stepped over so an export lands beside them, not inside them,
-        /// under the parent folder.
-        /// </summary>
-        private static readonly string[] LegacyFolderNames = { "Exports", "Reports", "PSTViewer Exports", "PSTViewer Reports", "SelnoTo PST Viewer" };
-
-        /// <summary>
-        /// Ensures the result always ends in the "PST Viewer Pro" folder, adding it only when it is
-        /// not already the last segment. A blank destination falls back to the user's Personal
-        /// folder.
-        /// </summary>
-        public static string BindExportFolder(string destination)
-        {
-            if (string.IsNullOrWhiteSpace(destination))
-                destination = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-
-            // A trailing separator beyond the root is trimmed so DirectoryInfo.Name returns the last
-            // folder rather than an empty name; a drive or file system root keeps its separator.
-            // GetFullPath throws on invalid paths.
-            destination = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destination.Trim()));
-            var dirInfo = new DirectoryInfo(destination);
-
-            if (IsExportParentFolder(dirInfo.Name))
-                return destination;
-
-            foreach (var legacy in LegacyFolderNames)
-            {
-                if (string.Equals(dirInfo.Name, legacy, StringComparison.OrdinalIgnoreCase))
-                {
-                    var parent = dirInfo.Parent?.FullName;
-                    // A listed name at a drive root has no parent; in that case the parent folder
-                    // is added beneath the listed folder itself.
-                    if (string.IsNullOrWhiteSpace(parent)) break;
-
-                    // For example, "D:\Cases\Exports" becomes "D:\Cases\PST Viewer Pro".
-                    destination = parent;
-                    dirInfo = new DirectoryInfo(destination);
-                    if (IsExportParentFolder(dirInfo.Name))
-                        return destination;
-                    break;
-                }
-            }
-
-            return Path.Combine(destination, ParentFolderName);
-        }
-
-        public static string BindExportFile(string filePath)
-        {
-            // Null or blank input is returned as it is. Otherwise the file keeps its name but
-            // moves into the bound export folder, and a bare file name binds to the Personal
-            // folder.
-            if (string.IsNullOrWhiteSpace(filePath)) return filePath;
-            var directory = Path.GetDirectoryName(filePath);
-            var fileName = Path.GetFileName(filePath);
-            return Path.Combine(BindExportFolder(directory), fileName);
-        }
-
-        /// <summary>
-        /// The folder-name match ignores case.
-        /// </summary>
-        private static bool IsExportParentFolder(string folderName)
-        {
-            return string.Equals(folderName, ParentFolderName, StringComparison.OrdinalIgnoreCase);
-        }
     }
 }
