@@ -38,11 +38,9 @@ namespace PstViewer.Infrastructure.Storage
                 ? DefaultOutputBaseFolder
                 : Path.GetFullPath(request.OutputBaseFolder);
             var selectedName = new DirectoryInfo(selectedBase).Name;
-            // Both comparisons test the same name. If the chosen base folder is already named "PST
-            // Viewer Pro" it is used as is, so picking that folder again does not nest a second
-            // one inside it.
-            var parent = string.Equals(selectedName, "PST Viewer Pro", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(selectedName, "PST Viewer Pro", StringComparison.OrdinalIgnoreCase)
+            // If the chosen base folder is already named "PST Viewer Pro" it is used as is, so
+            // picking that folder again does not nest a second one inside it.
+            var parent = string.Equals(selectedName, "PST Viewer Pro", StringComparison.OrdinalIgnoreCase)
                 ? selectedBase
                 : Path.Combine(selectedBase, "PST Viewer Pro");
             Directory.CreateDirectory(parent);
