@@ -283,7 +283,7 @@ public sealed class CaseReportService : ICaseReportService
         sb.Append("<!doctype html><html><head><meta charset='utf-8'><title>PST Viewer Pro Case Report</title>");
         sb.Append("<style>").Append(ReportStyles).Append("</style></head><body>");
         sb.Append("<h1>PST Viewer Pro Case Report</h1><p class='meta'>Generated locally: ")
-            .Append(H((data?.GeneratedUtc ?? DateTime.UtcNow).ToLocalTime().ToString("dd MMMM yyyy HH:mm:ss"))).Append("</p>");
+            .Append(ToHtml((data?.GeneratedUtc ?? DateTime.UtcNow).ToLocalTime().ToString("dd MMMM yyyy HH:mm:ss"))).Append("</p>");
         sb.Append("<p class='warning'>This evidence-aware report improves traceability but is not a forensic certification.</p>");
         sb.Append("<h2>Case Summary</h2><table>");
         HtmlRow(sb, "Reference", data?.Case?.Reference);
@@ -304,59 +304,59 @@ public sealed class CaseReportService : ICaseReportService
         sb.Append("<h2>Source Manifest</h2><table><tr><th>Source</th><th>Original SHA-256</th><th>Working SHA-256</th><th>Status</th><th>Items</th></tr>");
         foreach (var source in data?.Sources ?? Array.Empty<PstSourceRecord>())
         {
-            sb.Append("<tr><td>").Append(H(source.DisplayName)).Append("</td><td class='mono'>")
-                .Append(H(source.OriginalSha256)).Append("</td><td class='mono'>").Append(H(source.WorkingSha256))
-                .Append("</td><td>").Append(H(source.IndexStatus)).Append("</td><td>").Append(source.MessageCount)
+            sb.Append("<tr><td>").Append(ToHtml(source.DisplayName)).Append("</td><td class='mono'>")
+                .Append(ToHtml(source.OriginalSha256)).Append("</td><td class='mono'>").Append(ToHtml(source.WorkingSha256))
+                .Append("</td><td>").Append(ToHtml(source.IndexStatus)).Append("</td><td>").Append(source.MessageCount)
                 .Append("</td></tr>");
         }
         var messages = data?.SelectedMessages ?? Array.Empty<MessageRecord>();
-        sb.Append("</table><h2>Search / Selection</h2><p>").Append(H(data?.SearchDescription))
+        sb.Append("</table><h2>Search / Selection</h2><p>").Append(ToHtml(data?.SearchDescription))
             .Append("</p><h2>Selected Messages</h2><p>").Append(messages.Count).Append(" selected message(s) included.</p>");
         foreach (var message in messages)
         {
-            sb.Append("<div class='message'><strong>").Append(H(message.Subject ?? "(No subject)")).Append("</strong><br>")
-                .Append("<span class='meta'>").Append(H(message.DateDisplay)).Append(" | ").Append(H(message.FromAddress ?? message.FromName))
-                .Append(" | ").Append(H(message.FolderPath)).Append("</span><br>")
-                .Append("<span class='meta'>To: ").Append(H(message.ToLine)).Append(" | Review: ")
-                .Append(H(message.ReviewState.ToString())).Append(message.IsBookmarked ? " | Bookmarked" : string.Empty)
+            sb.Append("<div class='message'><strong>").Append(ToHtml(message.Subject ?? "(No subject)")).Append("</strong><br>")
+                .Append("<span class='meta'>").Append(ToHtml(message.DateDisplay)).Append(" | ").Append(ToHtml(message.FromAddress ?? message.FromName))
+                .Append(" | ").Append(ToHtml(message.FolderPath)).Append("</span><br>")
+                .Append("<span class='meta'>To: ").Append(ToHtml(message.ToLine)).Append(" | Review: ")
+                .Append(ToHtml(message.ReviewState.ToString())).Append(message.IsBookmarked ? " | Bookmarked" : string.Empty)
                 .Append("</span>");
-            if (!string.IsNullOrWhiteSpace(message.Tags)) sb.Append("<br><span class='meta'>Tags: ").Append(H(message.Tags)).Append("</span>");
-            if (!string.IsNullOrWhiteSpace(message.Notes)) sb.Append("<br><span class='meta'>Notes: ").Append(H(message.Notes)).Append("</span>");
-            sb.Append("<p>").Append(H(LimitReportText(CleanReportText(message.BodyText), 20000))).Append("</p></div>");
+            if (!string.IsNullOrWhiteSpace(message.Tags)) sb.Append("<br><span class='meta'>Tags: ").Append(ToHtml(message.Tags)).Append("</span>");
+            if (!string.IsNullOrWhiteSpace(message.Notes)) sb.Append("<br><span class='meta'>Notes: ").Append(ToHtml(message.Notes)).Append("</span>");
+            sb.Append("<p>").Append(ToHtml(LimitReportText(CleanReportText(message.BodyText), 20000))).Append("</p></div>");
         }
         sb.Append("<h2>Attachment Manifest</h2><table><tr><th>File</th><th>Size</th><th>SHA-256</th><th>Parent</th></tr>");
         foreach (var attachment in (data?.Attachments ?? Array.Empty<AttachmentRecord>()).Take(5_000))
         {
-            sb.Append("<tr><td>").Append(H(attachment.FileName)).Append("</td><td>").Append(H(attachment.SizeDisplay))
-                .Append("</td><td class='mono'>").Append(H(attachment.Sha256)).Append("</td><td>")
-                .Append(H(attachment.ParentSubject)).Append("</td></tr>");
+            sb.Append("<tr><td>").Append(ToHtml(attachment.FileName)).Append("</td><td>").Append(ToHtml(attachment.SizeDisplay))
+                .Append("</td><td class='mono'>").Append(ToHtml(attachment.Sha256)).Append("</td><td>")
+                .Append(ToHtml(attachment.ParentSubject)).Append("</td></tr>");
         }
         sb.Append("</table><h2>Top Participants</h2><table><tr><th>Email</th><th>Occurrences</th><th>First</th><th>Last</th></tr>");
         foreach (var participant in (data?.Participants ?? Array.Empty<ParticipantSummary>()).Take(1_000))
         {
-            sb.Append("<tr><td>").Append(H(participant.EmailAddress)).Append("</td><td>")
-                .Append(participant.TotalCount).Append("</td><td>").Append(H(participant.FirstCommunicationDisplay))
-                .Append("</td><td>").Append(H(participant.LastCommunicationDisplay)).Append("</td></tr>");
+            sb.Append("<tr><td>").Append(ToHtml(participant.EmailAddress)).Append("</td><td>")
+                .Append(participant.TotalCount).Append("</td><td>").Append(ToHtml(participant.FirstCommunicationDisplay))
+                .Append("</td><td>").Append(ToHtml(participant.LastCommunicationDisplay)).Append("</td></tr>");
         }
         sb.Append("</table><h2>Communication Timeline</h2><table><tr><th>Date</th><th>Sent</th><th>Received</th><th>Attachments</th></tr>");
         foreach (var point in data?.Timeline ?? Array.Empty<TimelinePoint>())
         {
-            sb.Append("<tr><td>").Append(H(point.DateDisplay)).Append("</td><td>")
+            sb.Append("<tr><td>").Append(ToHtml(point.DateDisplay)).Append("</td><td>")
                 .Append(point.SentCount).Append("</td><td>").Append(point.ReceivedCount).Append("</td><td>")
                 .Append(point.AttachmentCount).Append("</td></tr>");
         }
         sb.Append("</table><h2>Audit Events</h2><table><tr><th>Time</th><th>Code</th><th>Operation</th><th>Details</th></tr>");
         foreach (var entry in (data?.AuditEvents ?? Array.Empty<AuditEventRecord>()).Take(5_000))
         {
-            sb.Append("<tr><td>").Append(H(entry.TimestampDisplay)).Append("</td><td>").Append(H(entry.EventCode))
-                .Append("</td><td>").Append(H(entry.Operation)).Append("</td><td>").Append(H(entry.Details)).Append("</td></tr>");
+            sb.Append("<tr><td>").Append(ToHtml(entry.TimestampDisplay)).Append("</td><td>").Append(ToHtml(entry.EventCode))
+                .Append("</td><td>").Append(ToHtml(entry.Operation)).Append("</td><td>").Append(ToHtml(entry.Details)).Append("</td></tr>");
         }
         sb.Append("</table></body></html>");
         return sb.ToString();
     }
 
     private static void HtmlRow(StringBuilder sb, string key, string? value)
-        => sb.Append("<tr><th>").Append(H(key)).Append("</th><td>").Append(H(value)).Append("</td></tr>");
+        => sb.Append("<tr><th>").Append(ToHtml(key)).Append("</th><td>").Append(ToHtml(value)).Append("</td></tr>");
 
     /// <summary>
     /// Returns null or empty input unchanged. Text of maximumCharacters or fewer is returned as is.
@@ -407,7 +407,7 @@ public sealed class CaseReportService : ICaseReportService
     /// tags. CRLF is replaced before lone LF so each break yields a single &lt;br&gt;. A lone CR is
     /// left in place.
     /// </summary>
-    private static string H(string? value)
+    private static string ToHtml(string? value)
         => WebUtility.HtmlEncode(value ?? string.Empty).Replace("\r\n", "<br>").Replace("\n", "<br>");
 
     /// <summary>
