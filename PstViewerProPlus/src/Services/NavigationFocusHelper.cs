@@ -260,7 +260,7 @@ namespace PstViewer.Services
             if (tb is DatePickerTextBox) return;
             if (tb.AcceptsReturn) return;
 
-            if (string.Equals(tb.Name, "DprSearchBox", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(tb.Name, "PreviewSearchBox", StringComparison.OrdinalIgnoreCase))
             {
                 if (e.Key == Key.Return)
                 {

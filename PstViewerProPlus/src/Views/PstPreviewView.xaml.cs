@@ -138,13 +138,13 @@ namespace PstViewer.Views
 
             // IsFocused is checked as well because the box may hold focus itself without
             // IsKeyboardFocusWithin being set yet.
-            if (DprSearchBox != null && (DprSearchBox.IsKeyboardFocusWithin || DprSearchBox.IsFocused))
+            if (PreviewSearchBox != null && (PreviewSearchBox.IsKeyboardFocusWithin || PreviewSearchBox.IsFocused))
             {
                 if (e.Key == Key.Return || e.Key == Key.Down)
                 {
                     // Pushes the typed text to the view model now, so the grid is filtered before
                     // it takes focus.
-                    DprSearchBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                    PreviewSearchBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                     if (MessagesGrid != null)
                     {
                         MessagesGrid.Focus();
@@ -161,10 +161,10 @@ namespace PstViewer.Views
                 {
                     // The binding is only pushed when text was present, so Escape on an empty box
                     // does not trigger a refilter.
-                    if (!string.IsNullOrEmpty(DprSearchBox.Text))
+                    if (!string.IsNullOrEmpty(PreviewSearchBox.Text))
                     {
-                        DprSearchBox.Text = string.Empty;
-                        DprSearchBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                        PreviewSearchBox.Text = string.Empty;
+                        PreviewSearchBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                     }
                     MessagesGrid?.Focus();
                     e.Handled = true;
@@ -196,9 +196,9 @@ namespace PstViewer.Views
             {
                 focusableElements.Add(FolderTree);
             }
-            if (DprSearchBox != null)
+            if (PreviewSearchBox != null)
             {
-                focusableElements.Add(DprSearchBox);
+                focusableElements.Add(PreviewSearchBox);
             }
             if (MessagesGrid != null)
             {
