@@ -59,8 +59,7 @@ public partial class MainWindow : System.Windows.Window
                         {
                             // Folders are searched recursively for .pst files; an unreadable
                             // folder is skipped silently and adds nothing.
-                            var dirFiles = Directory.GetFiles(file, "*.pst", SearchOption.AllDirectories);
-                            pstFiles.AddRange(dirFiles);
+                            pstFiles.AddRange(Directory.GetFiles(file, "*.pst", SearchOption.AllDirectories));
                         }
                         catch { }
                     }

@@ -77,8 +77,7 @@ public sealed class FileUserSettingsService : IUserSettingsService
                 string dir = File.Exists(value) ? Path.GetDirectoryName(value)! : value;
                 if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
                 {
-                    string full = Path.GetFullPath(dir);
-                    _lastSelectedLocation = full;
+                    _lastSelectedLocation = Path.GetFullPath(dir);
                     Save();
                 }
             }

@@ -690,8 +690,7 @@ public sealed class ExportDialogViewModel : ViewModelBase
                 var progress = new Progress<ExportProgressInfo>(p =>
                 {
                     // Capped at 100 so rounding on the last slice never shows more than 100.
-                    var totalPct = (int)Math.Min(100, Math.Round(sliceStart + (p.Percent / 100.0) * sliceWeight));
-                    ExportProgressPercent = totalPct;
+                    ExportProgressPercent = (int)Math.Min(100, Math.Round(sliceStart + (p.Percent / 100.0) * sliceWeight));
                     ExportStatusMessage = $"[{i + 1}/{formatsToExport.Count}] {fmtName}: {p.StatusMessage}";
                 });
 

@@ -1230,17 +1230,16 @@ namespace PstViewer.ViewModels
                     "Attachment cache unavailable");
                 return;
             }
-            var materialized = selected;
             // A single selection goes through SaveAttachment, which offers a Save As dialog; only
             // multiple selections are copied into a chosen folder.
-            if (materialized.Count == 1) { SelectedAttachment = materialized[0]; SaveAttachment(); return; }
-            if (materialized.Any(a => a.IsRisky) && !_dialogs.Confirm("One or more selected attachments have potentially executable or script extensions. PST Viewer Pro+ will only copy them and will not open them. Continue?", "Potentially unsafe attachments", true))
+            if (selected.Count == 1) { SelectedAttachment = selected[0]; SaveAttachment(); return; }
+            if (selected.Any(a => a.IsRisky) && !_dialogs.Confirm("One or more selected attachments have potentially executable or script extensions. PST Viewer Pro+ will only copy them and will not open them. Continue?", "Potentially unsafe attachments", true))
                 return;
             var folder = _dialogs.PickFolder("Choose a folder for the selected attachments", CurrentCase?.RootPath);
             if (string.IsNullOrWhiteSpace(folder)) return;
             try
             {
-                foreach (var attachment in materialized)
+                foreach (var attachment in selected)
                 {
                     if (attachment == null || string.IsNullOrWhiteSpace(attachment.CachePath) || !File.Exists(attachment.CachePath)) continue;
                     // UniquePath together with File.Copy(..., false) never overwrites an existing
@@ -1250,7 +1249,7 @@ namespace PstViewer.ViewModels
                     _workspace.RecordFileExport("ATTACHMENT_EXPORTED", "SaveAttachments", target);
                 }
                 RefreshAudit();
-                StatusText = materialized.Count + " attachment(s) copied without execution.";
+                StatusText = selected.Count + " attachment(s) copied without execution.";
             }
             catch (Exception ex) { SetError(ex); _workspace.RecordFailure("ATTACHMENT_EXPORT_FAILED", "SaveAttachments", ex); _dialogs.ShowError(ex.Message, "Attachment export failed"); }
         }
