@@ -2335,7 +2335,7 @@ public sealed class MainViewModel : ViewModelBase
                     || string.Equals(request.Category, "All", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(message.Category, request.Category, StringComparison.OrdinalIgnoreCase);
             case PstSplitMode.EmailId:
-                // WordInEmail checks only the address and recipient lines shown here, not the
+                // EmailId checks only the address and recipient lines shown here, not the
                 // subject or body.
                 return string.IsNullOrWhiteSpace(request.FilterText)
                     || ContainsSplitText(request.FilterText, message.FromAddress, message.ToLine, message.CcLine, message.BccLine);
