@@ -489,7 +489,7 @@ namespace PstViewer.ViewModels
                 var exportService = _workspace.ComprehensiveExportService ?? new PstViewer.Infrastructure.Reporting.ComprehensiveExportService();
 
                 // Fetch all attachments
-                var whitelist = _viewer.AllAttachments?.ToList() ?? new List<AttachmentRecord>();
+                var attachments = _viewer.AllAttachments?.ToList() ?? new List<AttachmentRecord>();
 
                 // Progress<T> captures the current synchronization context, so these updates run
                 // on the UI thread while the export runs elsewhere.
@@ -521,7 +521,7 @@ namespace PstViewer.ViewModels
                 var result = await exportService.ExecuteExportAsync(
                     request,
                     messages,
-                    whitelist,
+                    attachments,
                     CurrentCase,
                     progressReporter,
                     token);
@@ -546,7 +546,7 @@ namespace PstViewer.ViewModels
 
                 ExportProgressPercent = 100;
 
-                var final = new ExportSummaryResult
+                var summary = new ExportSummaryResult
                 {
                     Success = result.Success,
                     Format = ExportFormat.Pdf,
@@ -559,10 +559,10 @@ namespace PstViewer.ViewModels
                 };
                 if (!result.Success)
                 {
-                    final.ErrorMessage = result.ErrorMessage;
+                    summary.ErrorMessage = result.ErrorMessage;
                 }
 
-                SummaryResult = final;
+                SummaryResult = summary;
                 HasSummary = true;
 
                 if (result.Success)
@@ -573,7 +573,7 @@ namespace PstViewer.ViewModels
                 }
                 else
                 {
-                    ExportStatusMessage = "Export failed: " + final.ErrorMessage;
+                    ExportStatusMessage = "Export failed: " + summary.ErrorMessage;
                 }
             }
             catch (OperationCanceledException)
@@ -617,8 +617,8 @@ namespace PstViewer.ViewModels
                 {
                     // Narrows the attachment list to this message; null when no attachments are
                     // loaded, which BuildPrintDocument treats as empty.
-                    var fetchAttachments = _viewer.AllAttachments?.Where(a => a.MessageId == msg.Id).ToList();
-                    var doc = BuildPrintDocument(msg, fetchAttachments);
+                    var messageAttachments = _viewer.AllAttachments?.Where(a => a.MessageId == msg.Id).ToList();
+                    var doc = BuildPrintDocument(msg, messageAttachments);
                     var paginator = ((IDocumentPaginatorSource)doc).DocumentPaginator;
                     dlg.PrintDocument(paginator, "Email - " + (msg.Subject ?? "Message"));
                     
