@@ -277,23 +277,23 @@ public sealed class AdvancedSearchViewModel : ViewModelBase
                 {
                     items = items.Where(m =>
                     {
-                        var mc = m.ItemClass ?? string.Empty;
+                        var itemClass = m.ItemClass ?? string.Empty;
                         var body = m.BodyText ?? string.Empty;
                         var mime = m.MimeContent ?? string.Empty;
                         // Matches on the item class or on MIME content types. Null fields count as
                         // empty strings, so those rules do not match.
                         if (SelectedSecurityFilter == "S/MIME Encrypted")
-                            return mc.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            return itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                    mime.IndexOf("pkcs7-mime", StringComparison.OrdinalIgnoreCase) >= 0;
                         if (SelectedSecurityFilter == "Digitally Signed")
-                            return mc.IndexOf("MultipartSigned", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            return itemClass.IndexOf("MultipartSigned", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                    mime.IndexOf("pkcs7-signature", StringComparison.OrdinalIgnoreCase) >= 0;
                         if (SelectedSecurityFilter == "OpenPGP Encrypted")
                             return body.IndexOf("-----BEGIN PGP MESSAGE-----", StringComparison.OrdinalIgnoreCase) >= 0;
                         // "Unencrypted" means no SMIME in the item class and no PGP armor in the
                         // body. It does not check the MIME content.
                         if (SelectedSecurityFilter == "Unencrypted")
-                            return mc.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) < 0 &&
+                            return itemClass.IndexOf("SMIME", StringComparison.OrdinalIgnoreCase) < 0 &&
                                    body.IndexOf("-----BEGIN PGP", StringComparison.OrdinalIgnoreCase) < 0;
                         // An unrecognised filter value keeps every item.
                         return true;
