@@ -1689,14 +1689,13 @@ public sealed class MainViewModel : ViewModelBase
 
         try
         {
-            (MessageRecord Full, IReadOnlyList<RecipientRecord> Recipients, IReadOnlyList<AttachmentRecord> Attachments) = await Task.Run(() => (
+            (MessageRecord full, IReadOnlyList<RecipientRecord> recipients, IReadOnlyList<AttachmentRecord> attachments) = await Task.Run(() => (
                 _workspace.GetMessage(message.Id) ?? message,
                 _workspace.GetRecipients(message.Id),
                 _workspace.GetAttachments(message.Id)), token);
             // A newer selection may have cancelled this load while the background work ran.
             // Stopping here keeps a stale message from overwriting the current preview.
             token.ThrowIfCancellationRequested();
-            MessageRecord full = Full;
             // GetMessage may return a fuller instance than the list row. The `?? message` fallback
             // keeps the row when the store returns null.
             if (!ReferenceEquals(full, message))
@@ -1707,8 +1706,8 @@ public sealed class MainViewModel : ViewModelBase
                 _selectedMessage = full;
                 RaisePropertyChanged(nameof(SelectedMessage));
             }
-            Replace(SelectedRecipients, Recipients);
-            Replace(SelectedMessageAttachments, Attachments);
+            Replace(SelectedRecipients, recipients);
+            Replace(SelectedMessageAttachments, attachments);
             RaisePropertyChanged(nameof(HasSelectedMessageAttachments));
             ReplaceMessageAttachmentSelections(SelectedMessageAttachments);
             SelectedAttachment = SelectedMessageAttachments.FirstOrDefault();
