@@ -1756,8 +1756,7 @@ public sealed class MainViewModel : ViewModelBase
             bodyRaw = msg.BodyText ?? string.Empty;
         }
 
-        byte[] rawBytes;
-        rawBytes = System.Text.Encoding.UTF8.GetBytes(bodyRaw);
+        byte[] rawBytes = System.Text.Encoding.UTF8.GetBytes(bodyRaw);
         SelectedHexView = GenerateHexDump(rawBytes);
 
         string htmlRaw;
