@@ -152,7 +152,7 @@ namespace PstViewer.Infrastructure.Pst
                         // raw byte, so distinct unknown methods all report the same way.
                         enc = cryptByte == 2 ? PstEncryptionMethod.HighCyclic :
                               cryptByte == 1 ? PstEncryptionMethod.Compressible :
-                              cryptByte == 0 ? PstEncryptionMethod.None : (PstEncryptionMethod)255;
+                              cryptByte == 0 ? PstEncryptionMethod.None : PstEncryptionMethod.Unknown;
                     }
                     info.Encryption = enc;
                     info.EncryptionDisplayName = enc == PstEncryptionMethod.HighCyclic ? "High Encryption (Cyclic Caesar)" :
