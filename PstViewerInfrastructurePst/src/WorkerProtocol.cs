@@ -25,19 +25,19 @@ namespace PstViewer.Infrastructure.Pst
         {
             // Strips a byte order mark and mis-decoded forms of it that a differently encoded
             // stdin can put in front of the Base64 text.
-            var json = (value ?? string.Empty).Trim().TrimStart('\uFEFF');
+            var base64 = (value ?? string.Empty).Trim().TrimStart('\uFEFF');
             foreach (var marker in new[] { "Ã¯Â»Â¿", "ï»¿" })
             {
-                while (json.StartsWith(marker, StringComparison.Ordinal))
+                while (base64.StartsWith(marker, StringComparison.Ordinal))
                 {
-                    json = json.Substring(marker.Length);
+                    base64 = base64.Substring(marker.Length);
                 }
             }
 
             // Keeps only Base64 characters, dropping whitespace, line breaks and any remaining
             // stray characters before decoding.
-            json = new string(json.Where(IsBase64Character).ToArray());
-            return Deserialize<IndexStoreRequest>(Encoding.UTF8.GetString(Convert.FromBase64String(json)));
+            base64 = new string(base64.Where(IsBase64Character).ToArray());
+            return Deserialize<IndexStoreRequest>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
         }
 
         private static bool IsBase64Character(char value) =>
