@@ -13,7 +13,7 @@ namespace PstViewer.Infrastructure.Pst
     public static class MailTextDecoder
     {
         //  Character sequences that typically appear when UTF-8 encoded text has been decoded as Windows-1252.
-        private static readonly String[] CoerceMojibakeMarkers = new String[] { "Â", "Ã", "â€", "â€™", "â€œ", "â€\u009D", "ï»¿", "�" };
+        private static readonly String[] MojibakeMarkers = new String[] { "Â", "Ã", "â€", "â€™", "â€œ", "â€\u009D", "ï»¿", "�" };
 
         //  Strict-decode with every plausible source encoding, then keep the decode with the fewest
         //  mojibake markers.
@@ -161,7 +161,7 @@ namespace PstViewer.Infrastructure.Pst
             }
 
             var score = 0;
-            foreach (var marker in CoerceMojibakeMarkers)
+            foreach (var marker in MojibakeMarkers)
             {
                 score += Count(value, marker);
             }
