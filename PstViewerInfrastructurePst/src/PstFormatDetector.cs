@@ -210,14 +210,14 @@ namespace PstViewer.Infrastructure.Pst
             return info;
         }
 
-        private static bool MatchBytes(byte[] a, byte[] b)
+        private static bool MatchBytes(byte[] bytes, byte[] prefix)
         {
             // A shorter first array never matches; a longer one matches on its leading bytes only,
             // so extra trailing bytes are ignored.
-            if (a == null || b == null || a.Length < b.Length) return false;
-            for (int i = 0; i < b.Length; i++)
+            if (bytes == null || prefix == null || bytes.Length < prefix.Length) return false;
+            for (int i = 0; i < prefix.Length; i++)
             {
-                if (a[i] != b[i]) return false;
+                if (bytes[i] != prefix[i]) return false;
             }
             return true;
         }
