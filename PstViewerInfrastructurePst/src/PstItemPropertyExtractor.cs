@@ -467,8 +467,8 @@ namespace PstViewer.Infrastructure.Pst
                     // A DateTime of Local or Unspecified kind is treated as local time and
                     // converted, so every returned value is UTC and callers can safely call
                     // ToLocalTime for display.
-                    if (p.Value is DateTime v1) return v1.Kind == DateTimeKind.Utc ? v1 : v1.ToUniversalTime();
-                    if (p.Value is DateTimeOffset v2) return v2.UtcDateTime;
+                    if (p.Value is DateTime date) return date.Kind == DateTimeKind.Utc ? date : date.ToUniversalTime();
+                    if (p.Value is DateTimeOffset offset) return offset.UtcDateTime;
                     // Fallback parse
                     if (DateTime.TryParse(Convert.ToString(p.Value), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime parsed))
                         return parsed;
@@ -487,11 +487,11 @@ namespace PstViewer.Infrastructure.Pst
                                    string.Equals(p.Id, n, StringComparison.OrdinalIgnoreCase) ||
                                    string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (p.Value is int v) return v;
-                    if (p.Value is short v2) return v2;
+                    if (p.Value is int intValue) return intValue;
+                    if (p.Value is short shortValue) return shortValue;
                     // A long outside the int range wraps silently in this unchecked cast rather
                     // than failing.
-                    if (p.Value is long v3) return (int)v3;
+                    if (p.Value is long longValue) return (int)longValue;
                     // Plain int parsing of the value's text; a value that fails to parse does not
                     // stop the scan, so a later matching property may still supply the number.
                     if (int.TryParse(Convert.ToString(p.Value), out int parsed)) return parsed;
@@ -514,8 +514,8 @@ namespace PstViewer.Infrastructure.Pst
                                    string.Equals(p.Id, n, StringComparison.OrdinalIgnoreCase) ||
                                    string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (p.Value is double v) return v;
-                    if (p.Value is float v2) return v2;
+                    if (p.Value is double doubleValue) return doubleValue;
+                    if (p.Value is float floatValue) return floatValue;
                     // NumberStyles.Any with the invariant culture accepts forms such as "0.5" or
                     // "1,000.5" regardless of the machine's culture.
                     if (double.TryParse(Convert.ToString(p.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out double parsed)) return parsed;
@@ -538,10 +538,10 @@ namespace PstViewer.Infrastructure.Pst
                                    string.Equals(p.Id, n, StringComparison.OrdinalIgnoreCase) ||
                                    string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (p.Value is bool v1) return v1;
+                    if (p.Value is bool flag) return flag;
                     // Numeric text is tried before "true"/"false", so "0" gives false and any
                     // other integer, such as "1" or "-1", gives true.
-                    if (int.TryParse(Convert.ToString(p.Value), out int v2)) return v2 != 0;
+                    if (int.TryParse(Convert.ToString(p.Value), out int number)) return number != 0;
                     if (bool.TryParse(Convert.ToString(p.Value), out bool parsed)) return parsed;
                 }
             }
