@@ -375,28 +375,28 @@ namespace PstViewer.Infrastructure.Pst
                 // fields (or their folded continuations), such as plain paragraphs.
                 if (headerEndIdx > 0 && Regex.IsMatch(text.Substring(0, headerEndIdx), @"^[!-9;-~]+:[^\n]*(\n([!-9;-~]+:|[ \t])[^\n]*)*$"))
                 {
-                    string headersStr = text.Substring(0, headerEndIdx);
-                    string bodyStr = text.Substring(headerEndIdx + bodyOffset);
+                    string headers = text.Substring(0, headerEndIdx);
+                    string body = text.Substring(headerEndIdx + bodyOffset);
 
-                    var subMatch = Regex.Match(headersStr, @"(?im)^Subject:\s*(.+)$");
-                    if (subMatch.Success)
+                    var subjectMatch = Regex.Match(headers, @"(?im)^Subject:\s*(.+)$");
+                    if (subjectMatch.Success)
                     {
-                        result.DecryptedSubject = subMatch.Groups[1].Value.Trim();
+                        result.DecryptedSubject = subjectMatch.Groups[1].Value.Trim();
                     }
 
                     // Only the outer headers are checked; a multipart body is returned as raw
                     // text, boundaries included.
-                    var typeMatch = Regex.Match(headersStr, @"(?im)^Content-Type:\s*text/html", RegexOptions.IgnoreCase);
+                    var typeMatch = Regex.Match(headers, @"(?im)^Content-Type:\s*text/html", RegexOptions.IgnoreCase);
                     if (typeMatch.Success)
                     {
-                        result.DecryptedHtml = bodyStr;
+                        result.DecryptedHtml = body;
                         // Plain text is made by replacing each tag with a space, e.g. "<p>Hi</p>"
                         // becomes " Hi ", trimmed to "Hi".
-                        result.DecryptedText = Regex.Replace(bodyStr, "<[^>]+>", " ").Trim();
+                        result.DecryptedText = Regex.Replace(body, "<[^>]+>", " ").Trim();
                     }
                     else
                     {
-                        result.DecryptedText = bodyStr;
+                        result.DecryptedText = body;
                     }
                     return;
                 }
