@@ -231,13 +231,13 @@ namespace PstViewer.Infrastructure.Pst
             try
             {
                 // Extract armored block
-                var m = System.Text.RegularExpressions.Regex.Match(armoredText, 
+                var match = System.Text.RegularExpressions.Regex.Match(armoredText, 
                     @"-----BEGIN PGP MESSAGE-----\s*(.*?)\s*-----END PGP MESSAGE-----", 
                     System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // When no armor block is found, the whole input is handed to the armor parser as
                 // it stands.
-                var cipherAscii = m.Success ? m.Value : armoredText;
+                var cipherAscii = match.Success ? match.Value : armoredText;
                 var cipherBytes = Encoding.ASCII.GetBytes(cipherAscii);
 
                 using (var armIn = new MemoryStream(cipherBytes))
