@@ -941,8 +941,7 @@ namespace PstViewer.Infrastructure.Pst
         {
             try
             {
-                object? value = recipient?.Properties?.Get(property)?.Value;
-                return Convert.ToString(value);
+                return Convert.ToString(recipient?.Properties?.Get(property)?.Value);
             }
             catch
             {

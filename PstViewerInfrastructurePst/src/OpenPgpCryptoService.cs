@@ -167,8 +167,7 @@ namespace PstViewer.Infrastructure.Pst
 
                             // Lines are hashed as UTF-8 bytes, so non-ASCII text must match the
                             // signer's UTF-8 encoding.
-                            var lineBytes = Encoding.UTF8.GetBytes(line);
-                            sig.Update(lineBytes);
+                            sig.Update(Encoding.UTF8.GetBytes(line));
 
                             // Hash the CRLF line terminator between lines, but not after the last line.
                             if (i < lines.Length - 1)
@@ -344,8 +343,7 @@ namespace PstViewer.Infrastructure.Pst
                                     {
                                         Org.BouncyCastle.Utilities.IO.Streams.PipeAll(plainInput, literalMemory);
                                         if (!IntegrityHolds(publicKeyEncryptedData, output)) return output;
-                                        var decryptedBytes = literalMemory.ToArray();
-                                        var decryptedText = Encoding.UTF8.GetString(decryptedBytes);
+                                        var decryptedText = Encoding.UTF8.GetString(literalMemory.ToArray());
 
                                         // Text containing an html or body tag is kept as HTML, and
                                         // a plain form is made by replacing each tag with a space.

@@ -84,11 +84,10 @@ namespace PstViewer.Infrastructure.Pst
 
             // Size is taken from FileInfo before opening, so it can differ from fs.Length if the
             // file changes between the two reads.
-            var fi = new FileInfo(filePath);
             var info = new PstFormatInfo
             {
                 FilePath = filePath,
-                FileSizeBytes = fi.Length
+                FileSizeBytes = new FileInfo(filePath).Length
             };
 
             try
