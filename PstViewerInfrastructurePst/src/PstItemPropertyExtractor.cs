@@ -9,7 +9,7 @@ using XstReader.ElementProperties;
 namespace PstViewer.Infrastructure.Pst
 {
     /// <summary>
-    /// Extracts class-specific properties from an XstReader message for full completion.
+    /// Extracts class-specific properties from an XstReader message as JSON.
     /// Includes exhaustive property matching, local time adjustment, and fallback mappings.
     /// </summary>
     public static class PstItemPropertyExtractor
@@ -56,7 +56,7 @@ namespace PstViewer.Infrastructure.Pst
 
         private static ContactItemDetails ExtractContact(XstMessage msg, List<XstProperty> props, string bodyText)
         {
-            // Thorough names
+            // Names
             var given = PropText(props, "PidTagGivenName", "0x3A06", "Given Name", "FirstName");
             var surname = PropText(props, "PidTagSurname", "0x3A11", "Surname", "LastName");
             var middle = PropText(props, "PidTagMiddleName", "0x3A44", "Middle Name");
